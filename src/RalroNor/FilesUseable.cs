@@ -1,5 +1,4 @@
 using Common.Util;
-using Framework.ManagerEx;
 using Framework.Util;
 using RalroNor;
 using RalroNor.Diagnostics;
@@ -10,7 +9,6 @@ using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using UnityEngine.Networking;
-using UnityEngine.UI;
 
 public class WillLoadRemoteFileInfo
 {
@@ -30,7 +28,7 @@ public class WillLoadRemoteFileInfo
 
 namespace RalroNor
 {
-    public class FilesUseable : Common.Util.MonoSingleton<FilesUseable>
+    public class FilesUseable : MonoSingleton<FilesUseable>
     {
         /// <summary>
         /// 正式版文件名称后缀
@@ -147,7 +145,7 @@ namespace RalroNor
             if (isLoadError || Global.isQuitApp)
                 yield break;
 
-            var preDownloadManager = Common.Util.MonoSingleton<PreDownloadManger>.GetInstance();
+            var preDownloadManager = MonoSingleton<PreDownloadManger>.GetInstance();
             yield return preDownloadManager.GetVersionInfo(loadProgressCallback);
             if (Global.isQuitApp || preDownloadManager.IsStopping)
                 yield break;

@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using RalroNor.CustomPref;
-using LogEntity;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
-using RalroNor.Login;
 using RalroNor.GlobalVO;
 using Newtonsoft.Json;
 using RalroNor.Common;
@@ -729,9 +726,8 @@ namespace RalroNor
                         }
                     }
 
-                    // systemDisk stays null when no fixed drive name contains "c:", and the loops
-                    // below then dereference it.
-                    reserveList.Add(systemDisk);
+                    if (systemDisk != null)
+                        reserveList.Add(systemDisk);
 
                     foreach (var drive in reserveList)
                     {
@@ -753,7 +749,7 @@ namespace RalroNor
                         foreach (var drive in reserveList)
                         {
                             // For a first install the first drive with enough free space wins;
-                            // with none, the system disk is used anyway.
+                            // with none, the system disk (or the first drive) is used anyway.
                             if (InstallDirValidator.HasFirstInstallSpace(drive.AvailableFreeSpace))
                             {
                                 resourceRoot = drive.Name + endString;
@@ -763,7 +759,7 @@ namespace RalroNor
 
                         if (string.IsNullOrEmpty(resourceRoot))
                         {
-                            resourceRoot = systemDisk.Name + endString;
+                            resourceRoot = (systemDisk ?? reserveList[0]).Name + endString;
                         }
 
                         // Only the drive letter and colon are stored, e.g. "D:" from "D:\waby".

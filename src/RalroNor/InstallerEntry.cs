@@ -1,6 +1,5 @@
 using Common.Util;
 using UnityEngine.Networking;
-using GamePlane;
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
@@ -425,6 +424,7 @@ namespace RalroNor
                 {
                     OnTogTestGameServerBClick();
                 });
+                EventDelegate.Add(togLocal.onChange, OnTogLocalClick);
 
                 togSelectResDownload = objSelectChannel.transform.Find("tog_SelectDownload").GetComponent<UIToggle>();
                 EventDelegate.Add(togSelectResDownload.onChange, () =>

@@ -1,12 +1,10 @@
 using Common.Util;
-using RalroNor.BaseLogic;
 using RalroNor.GlobalVO;
 using RalroNor.Lobby;
 using RalroNor.UITool;
 using Lobby.Net;
 using New.PokerCommon.Net;
 using New.PokerCommon.Net.HttpImpl;
-using New.PokerCommon.NetCommand;
 using New.PokerCommon.Util;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;

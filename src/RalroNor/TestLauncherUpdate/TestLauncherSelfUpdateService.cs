@@ -8,6 +8,7 @@ using Framework.Util;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.Networking;
+using Debug = UnityEngine.Debug;
 
 namespace RalroNor.TestLauncherUpdate
 {

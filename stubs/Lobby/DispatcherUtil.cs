@@ -1,0 +1,30 @@
+// Stand-in for the lobby network library's dispatcher registry (New.PokerCommon.Util): every
+// initialised dispatcher is kept by its key until it is destroyed.
+using System.Collections.Generic;
+using Lobby.Net;
+
+namespace New.PokerCommon.Util
+{
+    public static class DispatcherUtil
+    {
+        private static readonly Dictionary<string, BY_SimpleMsgDispatchCenter> s_dispatchers =
+            new Dictionary<string, BY_SimpleMsgDispatchCenter>();
+
+        internal static void Register(string key, BY_SimpleMsgDispatchCenter dispatcher)
+        {
+            DestorySocketDispatcher(key);
+            s_dispatchers[key] = dispatcher;
+        }
+
+        // Stops the dispatcher kept under the key and removes it; an unknown key does nothing.
+        public static void DestorySocketDispatcher(string key)
+        {
+            BY_SimpleMsgDispatchCenter dispatcher;
+            if (key != null && s_dispatchers.TryGetValue(key, out dispatcher))
+            {
+                s_dispatchers.Remove(key);
+                dispatcher.Stop();
+            }
+        }
+    }
+}
