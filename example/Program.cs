@@ -87,7 +87,15 @@ namespace Player
                     s_waitUntil = Clock.Elapsed.TotalSeconds + seconds;
                     return;
                 case "key" when rest.Length == 1:
-                    Host.PressKeys(rest[0].Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k, true)).ToArray());
+                    string[] names = rest[0].Split('+');
+                    KeyCode[] keys = names.Select(k => Enum.TryParse(k, true, out KeyCode key) ? key : KeyCode.None).ToArray();
+                    int bad = Array.IndexOf(keys, KeyCode.None);
+                    if (bad >= 0)
+                    {
+                        Console.WriteLine("没有这个按键：" + names[bad]);
+                        return;
+                    }
+                    Host.PressKeys(keys);
                     return;
                 case "click" when rest.Length >= 1:
                 case "hover" when rest.Length == 2 && (rest[1] == "on" || rest[1] == "off"):

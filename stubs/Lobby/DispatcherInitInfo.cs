@@ -1,5 +1,7 @@
 // Stand-in for the lobby network library's dispatcher set-up (New.PokerCommon.Net): the
 // settings a dispatcher is initialised with and the response decoder it is handed.
+using New.PokerCommon.Net.HttpImpl;
+
 namespace New.PokerCommon.Net
 {
     public class DispatcherInitInfo
@@ -12,8 +14,8 @@ namespace New.PokerCommon.Net
         public DispathcerType m_type;
         public string m_dispatcherKey;
         public IAesDecoder m_aesDec;
-        public New.PokerCommon.Net.HttpImpl.HttpLogicDataPackDefault m_logicDataBale;
-        public New.PokerCommon.Net.HttpImpl.HttpDataPackDefault m_httpDataPack;
+        public HttpLogicDataPackDefault m_logicDataBale;
+        public HttpDataPackDefault m_httpDataPack;
         public string m_strURL;
         public string m_strBakURL;
     }

@@ -457,17 +457,18 @@ namespace RalroNor.Diagnostics
                 interfaceUrl = manifest.interfaceUrl,
                 resDownloadFile = manifest.resDownloadFile,
             };
-            foreach (string[] entry in ResourceEntries)
+            // Without a chosen install root there is nothing to check, so the list stays empty.
+            foreach (string[] entry in root == null ? new string[0][] : ResourceEntries)
             {
                 var item = new DiagnosticResourceItem { relativePath = entry[0], type = entry[1] };
-                string full = root == null ? null : Path.Combine(root, entry[0]);
-                if (full != null && Directory.Exists(full))
+                string full = Path.Combine(root, entry[0]);
+                if (Directory.Exists(full))
                 {
                     item.type = "directory";
                     item.childCount = Directory.GetFileSystemEntries(full).Length;
                     item.lastWriteTimeUtc = Directory.GetLastWriteTimeUtc(full).ToString("o");
                 }
-                else if (full != null && File.Exists(full))
+                else if (File.Exists(full))
                 {
                     var info = new FileInfo(full);
                     item.type = "file";
@@ -475,8 +476,8 @@ namespace RalroNor.Diagnostics
                     item.lastWriteTimeUtc = info.LastWriteTimeUtc.ToString("o");
                 }
                 item.exists = item.lastWriteTimeUtc != null;
-                if (!item.exists) item.note = root == null ? "安装目录尚未确定" : "不存在";
-                if (!item.exists && root != null && entry[2] == "key") Missing("resource", full, "关键资源不存在");
+                if (!item.exists) item.note = "不存在";
+                if (!item.exists && entry[2] == "key") Missing("resource", full, "关键资源不存在");
                 state.items.Add(item);
             }
             return state;

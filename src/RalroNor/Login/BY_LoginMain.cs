@@ -38,6 +38,7 @@ namespace RalroNor.Login
             // command.
             GameManager.Instance.Behaviour = this;
             SoundManager.Instance.Init();
+            BY_GlobalMethod.Init();
             InitStart();
         }
 

@@ -1,0 +1,1 @@
+{"version":"202501010000","updateMode":0,"isLaunchDownloadRes":0}

@@ -1,0 +1,1 @@
+{"version":"202501010000","isUnZip":0,"isDownLoadZip":0,"isSilentDownLoadZip":0,"downloadMoudle":""}
