@@ -2667,7 +2667,7 @@ namespace RalroNor
                     cleanupPathsLabel.text = success ? message :
                         message + "\n\n未完成时可能有部分资源已删除，不会自动恢复。\n关闭窗口处理原因后，请重新打开清理预览再重试。";
                     cleanupPageLabel.text = "没有自动开始下载。";
-                    cleanupCloseButton.GetComponentInChildren<UILabel>().text = "关闭";
+                    cleanupCloseButton.GetComponentInChildren<UILabel>(true).text = "关闭";
                     cleanupCloseButton.SetActive(true);
                 });
             StartCoroutine(RunTestResourceCleanup());

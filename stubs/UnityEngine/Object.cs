@@ -228,9 +228,9 @@ namespace UnityEngine
             return default(T);
         }
 
-        public T GetComponentInChildren<T>()
+        public T GetComponentInChildren<T>(bool includeInactive = false)
         {
-            T[] all = GetComponentsInChildren<T>(false);
+            T[] all = GetComponentsInChildren<T>(includeInactive);
             return all.Length > 0 ? all[0] : default(T);
         }
 
