@@ -14,10 +14,8 @@ namespace Player
             GameObject root = Ui.Node("UIRoot", null);
             root.AddComponent<UIRoot>();
             Ui.Node("Camera", root.transform).AddComponent<Camera>();
-            Transform center = Ui.Node("CenterAnchor", root.transform).transform;
-            center.gameObject.AddComponent<UIAnchor>();
-            Transform pop = Ui.Node("AutoPopAnchor", root.transform).transform;
-            pop.gameObject.AddComponent<UIAnchor>();
+            Transform center = Ui.Node("CenterAnchor", root.transform).AddComponent<UIAnchor>().transform;
+            Transform pop = Ui.Node("AutoPopAnchor", root.transform).AddComponent<UIAnchor>().transform;
 
             GameObject launcher = Ui.Node("Launcher", center);
             launcher.AddComponent<UIPanel>();
@@ -100,20 +98,20 @@ namespace Player
 
             Ui.Button("btn_sure", s, "确认进入");
             entry.togServer = Ui.Toggle("tog_server", s, "指定服务器");
-            entry.m_SpecifiedServerIpInputField = Ui.Input("Input_SpecifiedServerIp", s, false);
-            entry.m_SpecifiedServerPortInputField = Ui.Input("Input_SpecifiedServerPort", s, false);
+            entry.m_SpecifiedServerIpInputField = Ui.Input("Input_SpecifiedServerIp", s);
+            entry.m_SpecifiedServerPortInputField = Ui.Input("Input_SpecifiedServerPort", s);
             entry.togLocal = Ui.Toggle("tog_local", s, "本地接口");
             entry.togTestGameServer = Ui.Toggle("tog_testGameServer", s, "测试游戏服A");
             entry.togTestGameServerB = Ui.Toggle("tog_testGameServerB", s, "测试游戏服B");
 
             UIToggle selectDownload = Ui.Toggle("tog_SelectDownload", s, "选择资源目录");
             Ui.Toggle("tog_A", selectDownload.transform, "资源A", true, false);
-            Ui.Input("Input", selectDownload.transform, false);
+            Ui.Input("Input", selectDownload.transform);
 
             Ui.Toggle("tog_testSelectGameServer", s, "指定游戏服版本");
             Ui.Toggle("tog_GameServerLow", s, "低版本", false, false);
             Ui.Toggle("tog_GameServerHigh", s, "高版本", false, false);
-            Ui.Input("Input_CustomGameServer", s, false);
+            Ui.Input("Input_CustomGameServer", s);
         }
     }
 }

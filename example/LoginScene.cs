@@ -20,8 +20,7 @@ namespace Player
             GameObject lobbyRoot = Ui.Node("LobbyRoot", null, false);
             lobbyRoot.AddComponent<UIRoot>();
             Ui.Node("UICamera", lobbyRoot.transform).AddComponent<Camera>();
-            Transform center = Ui.Node("CenterAnchor", lobbyRoot.transform).transform;
-            center.gameObject.AddComponent<UIAnchor>();
+            Transform center = Ui.Node("CenterAnchor", lobbyRoot.transform).AddComponent<UIAnchor>().transform;
             Ui.Node("AutoPopAnchor", lobbyRoot.transform).AddComponent<UIAnchor>();
 
             GameObject firstLogin = Ui.Node("FirstLoginPanel", center, false);

@@ -22,9 +22,9 @@ namespace Player
             return go;
         }
 
-        public static UILabel Label(string name, Transform parent, string text, bool active = true)
+        public static UILabel Label(string name, Transform parent, string text)
         {
-            UILabel label = Node(name, parent, active).AddComponent<UILabel>();
+            UILabel label = Node(name, parent).AddComponent<UILabel>();
             label.text = text;
             return label;
         }
@@ -45,9 +45,10 @@ namespace Player
             return toggle;
         }
 
-        public static UIInput Input(string name, Transform parent, bool active = true)
+        // Inputs start hidden; the launcher shows them with their options.
+        public static UIInput Input(string name, Transform parent)
         {
-            GameObject go = Node(name, parent, active);
+            GameObject go = Node(name, parent, false);
             go.AddComponent<BoxCollider>();
             return go.AddComponent<UIInput>();
         }

@@ -15,8 +15,6 @@ namespace UnityEngine.StandIn
         // The folder whose Resources/ Resources.Load reads.
         public static string PlayerFolder { get; set; } = AppDomain.CurrentDomain.BaseDirectory;
 
-        public static bool QuitRequested => PlayerLoop.QuitRequested;
-
         public static void SetProduct(string company, string product)
         {
             Application.companyName = company;
@@ -27,9 +25,6 @@ namespace UnityEngine.StandIn
         // components of active objects in hierarchy order, then AfterSceneLoad methods.
         public static void LoadScene(Action build) => PlayerLoop.LoadScene(build);
 
-        // One frame; false once Application.Quit was called.
-        public static bool Step() => PlayerLoop.Step();
-
         // About 60 frames a second until Application.Quit.
         public static void Run(Action beforeEachFrame)
         {
@@ -38,7 +33,7 @@ namespace UnityEngine.StandIn
             while (true)
             {
                 beforeEachFrame?.Invoke();
-                if (!Step())
+                if (!PlayerLoop.Step())
                 {
                     return;
                 }

@@ -7,32 +7,22 @@ public class UIWidget : MonoBehaviour
 {
     public enum Pivot
     {
-        TopLeft,
-        Top,
-        TopRight,
-        Left,
-        Center,
-        Right,
-        BottomLeft,
-        Bottom,
-        BottomRight
+        TopLeft
     }
 
     public int width = 100;
     public int height = 100;
     public int depth;
     public Color color = Color.white;
-    public Pivot pivot = Pivot.Center;
+    public Pivot pivot;
 }
 
 public static class NGUIText
 {
     public enum Alignment
     {
-        Automatic,
         Left,
-        Center,
-        Right
+        Center
     }
 }
 
@@ -40,7 +30,6 @@ public class UILabel : UIWidget
 {
     public enum Effect
     {
-        None,
         Outline
     }
 
@@ -64,7 +53,6 @@ public class UIBasicSprite : UIWidget
 {
     public enum Type
     {
-        Simple,
         Sliced
     }
 

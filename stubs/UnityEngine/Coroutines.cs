@@ -44,8 +44,6 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public virtual bool isDone => true;
-
-        public virtual float progress => isDone ? 1f : 0f;
     }
 
     public abstract class CustomYieldInstruction : IEnumerator

@@ -54,8 +54,6 @@ namespace UnityEngine
         public static Vector3 zero => new Vector3(0, 0, 0);
 
         public static Vector3 one => new Vector3(1, 1, 1);
-
-        public override string ToString() => "(" + x + ", " + y + ", " + z + ")";
     }
 
     [Serializable]
@@ -64,14 +62,12 @@ namespace UnityEngine
         public float r;
         public float g;
         public float b;
-        public float a;
 
-        public Color(float r, float g, float b, float a = 1f)
+        public Color(float r, float g, float b)
         {
             this.r = r;
             this.g = g;
             this.b = b;
-            this.a = a;
         }
 
         public static Color white => new Color(1, 1, 1);
@@ -160,7 +156,6 @@ namespace UnityEngine
     {
         None,
         Escape,
-        F,
         F10,
         F11,
         RightShift,
@@ -240,9 +235,9 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public class HeaderAttribute : Attribute
     {
-        public readonly string header;
-
-        public HeaderAttribute(string header) => this.header = header;
+        public HeaderAttribute(string header)
+        {
+        }
     }
 
     [AttributeUsage(AttributeTargets.Field)]

@@ -38,8 +38,6 @@ namespace UnityEngine
 
         public override int GetHashCode() => base.GetHashCode();
 
-        public override string ToString() => name + " (" + GetType().Name + ")";
-
         public static T Instantiate<T>(T original) where T : Object
         {
             GameObject go = original as GameObject ?? (original as Component)?.gameObject;
@@ -169,8 +167,6 @@ namespace UnityEngine
 
         public Transform transform => (Transform)m_Components[0];
 
-        public GameObject gameObject => this;
-
         public bool activeSelf => m_ActiveSelf;
 
         public bool activeInHierarchy
@@ -228,7 +224,7 @@ namespace UnityEngine
             return default(T);
         }
 
-        public T GetComponentInChildren<T>(bool includeInactive = false)
+        public T GetComponentInChildren<T>(bool includeInactive)
         {
             T[] all = GetComponentsInChildren<T>(includeInactive);
             return all.Length > 0 ? all[0] : default(T);

@@ -198,7 +198,7 @@ namespace UnityEngine
             invokes.Add(new PendingInvoke { Owner = owner, Method = method, Due = Time.realtimeSinceStartup + seconds });
         }
 
-        internal static void CancelInvoke(MonoBehaviour owner, string method) => invokes.RemoveAll(i => i.Owner == owner && (method == null || i.Method == method));
+        internal static void CancelInvoke(MonoBehaviour owner, string method) => invokes.RemoveAll(i => i.Owner == owner && i.Method == method);
 
         private static void RunInvokes()
         {

@@ -10,7 +10,6 @@ namespace WindowsShell
     {
         public const int IDOK = 1;
         public const int SW_HIDE = 0;
-        public const int SW_SHOWNORMAL = 1;
         public const int SW_MINIMIZE = 6;
 
         /// <summary>
@@ -27,7 +26,7 @@ namespace WindowsShell
         /// </summary>
         public static bool ShowWindow(IntPtr window, int command)
         {
-            string state = command == SW_HIDE ? "已隐藏" : command == SW_MINIMIZE ? "已最小化" : "已显示";
+            string state = command == SW_HIDE ? "已隐藏" : "已最小化";
             Console.WriteLine("[Window] " + state);
             return true;
         }

@@ -33,13 +33,12 @@ namespace RalroNor.TestSharedYoo
         public sealed class CleanupPlan
         {
             public string BaseRoot { get; }
-            public string PoolRoot { get; }
+            public string PoolRoot => BaseRoot + PoolSuffix;
             public IReadOnlyList<string> Paths { get; }
 
-            internal CleanupPlan(string baseRoot, string poolRoot, List<string> paths)
+            internal CleanupPlan(string baseRoot, List<string> paths)
             {
                 BaseRoot = baseRoot;
-                PoolRoot = poolRoot;
                 Paths = paths.AsReadOnly();
             }
         }
@@ -254,9 +253,8 @@ namespace RalroNor.TestSharedYoo
                     AddCleanupPath(paths, baseRoot, baseRoot + suffix + TempSuffix);
                 }
             }
-            string pool = baseRoot + PoolSuffix;
-            AddCleanupPath(paths, baseRoot, pool);
-            plan = new CleanupPlan(baseRoot, pool, paths);
+            AddCleanupPath(paths, baseRoot, baseRoot + PoolSuffix);
+            plan = new CleanupPlan(baseRoot, paths);
             Debug.Log($"[TestSharedYoo] cleanup_plan base={baseRoot} paths={paths.Count}");
             return true;
         }
