@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -58,6 +59,30 @@ namespace Tests.Jobs
                 second.Expect(@"\[LaunchInfo\] .*Pid=10000, Version=202501010000");
                 Assert.Matches(@"LieYuChannelNum""\s*type=""string"">10000<", s.RegistryText);
                 Assert.Matches(@"LieYuLaunchVersion""\s*type=""string"">202501010000<", s.RegistryText);
+            }
+        }
+
+        [Fact]
+        public void Job01_StartIsBlockedWhileAnEarlierLauncherDoesNotClose()
+        {
+            using (var s = new PlayerSession())
+            {
+                LineLog first = s.Start(Args);
+                first.Expect(@"\[LauncherExit\] previous_instances=exited startup=ready");
+                int firstPid = s.PlayerId;
+                Process.Start("kill", "-STOP " + firstPid).WaitForExit();
+                try
+                {
+                    LineLog second = s.Start(Args);
+                    second.Expect(@"\[LauncherExit\] close_requested pid=" + firstPid + "$");
+                    second.Expect(@"^\[MessageBox\] Launcher启动失败: 旧Launcher在30", 45);
+                    Assert.True(second.WaitEnd(10), "the blocked launcher did not quit");
+                    Assert.False(second.Contains("cmdline----"), "a blocked launcher read its command line");
+                }
+                finally
+                {
+                    Process.Start("kill", "-KILL " + firstPid).WaitForExit();
+                }
             }
         }
 
