@@ -587,9 +587,7 @@ namespace RalroNor
             if (_enterRepairMode)
             {
                 Debug.Log($"用户在{failTimeMinutes}分钟内，连续失败{failCounts}次，Launcher尝试自我修复");
-                // Repair only deletes the verification cache here. The normal flow below still
-                // decides where to install and then starts it.
-                FixedLauncher();
+                // The repair runs in StartEnterNew, once the folder that this launch verifies is set.
             }
             //===========================进入修复模式检测end===========================
 
@@ -799,6 +797,12 @@ namespace RalroNor
             }
 
             CopyInstallRecordToGame(gameInstallPath);   //拷贝安装记录installRecord
+
+            if (_enterRepairMode)
+            {
+                _enterRepairMode = false;
+                FixedLauncher();
+            }
 
             ShowHidePage(PageState.Loading);
             StartEnter();

@@ -87,27 +87,34 @@ namespace Tests.Jobs
         }
 
         [Fact]
-        public void Job02_ThreeFailedBootsRepairThenBrokenConfigAlertLeadsToInstallPage()
+        public void Job02_ThreeFailedBootsRepairTheSavedFolderThenBrokenConfigAlertLeadsToInstallPage()
         {
             using (var s = new PlayerSession())
             {
+                string install = Installed(s, true);
+                string catalog = s.Catalog(("core.txt", Bytes("core")));
+                File.WriteAllText(Path.Combine(install, "core.txt"), "changed");
+                File.WriteAllText(Path.Combine(install, "check_version_md5"), "verified:" + PlayerSession.Md5(Bytes(catalog)));
                 long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-                Directory.CreateDirectory(s.PersistentDataPath);
                 File.WriteAllText(s.PersistentPath("boot_history.json"), JsonConvert.SerializeObject(new
                 {
                     records = new[] { new { utcMs = now - 60000, success = false }, new { utcMs = now - 20000, success = false } },
                 }));
-                File.WriteAllText(s.ConfigPath, "{\"lastGoodInstallPath\": ");
-                s.StandardServer();
                 s.Start(Args);
                 s.Expect(@"\[BootFail\] fails\(last 5 min\)=3, enterRepair=True");
                 s.Expect("连续失败3次，Launcher尝试自我修复");
+                s.Expect(@"\[CoreDownload\] 完成 bytes=4 local=" + Regex.Escape(install) + "/core.txt$", 15);
+                s.Expect(@"\[LaunchInfo\] 游戏本体启动成功", 15);
+                Assert.Equal("core", File.ReadAllText(Path.Combine(install, "core.txt")));
+                Assert.Contains("[before_repair] check_version_md5=" + install + "/check_version_md5, exists=True", s.ReadPersistent("repair_log.txt"));
+
+                File.WriteAllText(s.ConfigPath, "{\"lastGoodInstallPath\": ");
+                s.Start(Args);
                 string screen = s.WaitScreen(@"AlertPanel/txt: 检测到配置损坏，请重新选择安装路径$");
                 Assert.DoesNotContain("btn_install", screen);
                 s.Send("click " + Alert + "btn");
                 screen = s.WaitScreen(@"Install/btn_install/Label: 一键安装$");
                 Assert.DoesNotContain("AlertPanel", screen);
-                Assert.Contains("before_repair", s.ReadPersistent("repair_log.txt"));
             }
         }
 
