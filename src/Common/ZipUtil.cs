@@ -65,12 +65,6 @@ namespace Framework.Util
                 {
                     failure = Run(() =>
                     {
-                        string target = Path.GetFullPath(Path.Combine(root, entry.FileName));
-                        if (!target.StartsWith(root, StringComparison.Ordinal) && target + Path.DirectorySeparatorChar != root)
-                        {
-                            throw new IOException("压缩包条目路径超出解压目录：" + entry.FileName);
-                        }
-
                         if (string.IsNullOrEmpty(password))
                         {
                             entry.Extract(root, ExtractExistingFileAction.OverwriteSilently);

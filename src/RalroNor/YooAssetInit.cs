@@ -26,14 +26,7 @@ namespace RalroNor
 
         public void StartDownload(InstallerEventDelegate.LoadProgress loadProgress, InstallerEventDelegate.LoadCompeted loadCompeted)
         {
-            var behaviour = GameManager.Instance.Behaviour;
-            if (behaviour == null)
-            {
-                Debug.LogError("[YooAssetInit] no behaviour to run the download on; skipped");
-                loadCompeted?.Invoke();
-                return;
-            }
-            behaviour.StartCoroutine(RunGuarded(loadProgress, loadCompeted));
+            GameManager.Instance.Behaviour.StartCoroutine(RunGuarded(loadProgress, loadCompeted));
         }
 
         /// <summary>Runs the download; an exception ends it with a log. Completion runs once.</summary>

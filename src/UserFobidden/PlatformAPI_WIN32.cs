@@ -14,17 +14,17 @@ namespace UserFobidden
             return Environment.CommandLine;
         }
 
-        public static int MessageBox(IntPtr owner, string text, string caption, int type)
+        public static void MessageBox(IntPtr owner, string text, string caption, int type)
         {
-            return Shell.MessageBox(owner, text, caption, type);
+            Shell.MessageBox(owner, text, caption, type);
         }
 
         /// <summary>
         /// Hides the given window, or this program's own when none is given.
         /// </summary>
-        public static bool HideMe(IntPtr? window = null)
+        public static void HideMe(IntPtr? window = null)
         {
-            return Shell.ShowWindow(window ?? IntPtr.Zero, Shell.SW_HIDE);
+            Shell.ShowWindow(window ?? IntPtr.Zero, Shell.SW_HIDE);
         }
     }
 }

@@ -9,16 +9,14 @@ public class EventDelegate
 
     private readonly Callback callback;
 
-    public EventDelegate(Callback call) => callback = call;
+    private EventDelegate(Callback call) => callback = call;
 
-    public static EventDelegate Add(List<EventDelegate> list, Callback callback)
+    public static void Add(List<EventDelegate> list, Callback callback)
     {
-        var d = new EventDelegate(callback);
-        list.Add(d);
-        return d;
+        list.Add(new EventDelegate(callback));
     }
 
-    public static void Execute(List<EventDelegate> list)
+    internal static void Execute(List<EventDelegate> list)
     {
         foreach (EventDelegate d in list.ToArray())
         {

@@ -180,7 +180,7 @@ namespace UnityEngine
 
     public class TextAsset : Object
     {
-        public TextAsset(string text) => this.text = text;
+        internal TextAsset(string text) => this.text = text;
 
         public string text { get; }
     }

@@ -25,8 +25,8 @@ namespace UnityEngine
     [Serializable]
     public struct Vector2
     {
-        public float x;
-        public float y;
+        internal float x;
+        internal float y;
 
         public Vector2(float x, float y)
         {
@@ -59,9 +59,9 @@ namespace UnityEngine
     [Serializable]
     public struct Color
     {
-        public float r;
-        public float g;
-        public float b;
+        internal float r;
+        internal float g;
+        internal float b;
 
         public Color(float r, float g, float b)
         {
@@ -246,7 +246,7 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Field)]
-    public class SerializeField : Attribute
+    internal class SerializeField : Attribute
     {
     }
 
@@ -265,7 +265,7 @@ namespace UnityEngine
 
         public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) => this.loadType = loadType;
 
-        public RuntimeInitializeLoadType loadType { get; }
+        internal RuntimeInitializeLoadType loadType { get; }
     }
 }
 

@@ -8,17 +8,15 @@ namespace WindowsShell
 {
     public static class Shell
     {
-        public const int IDOK = 1;
         public const int SW_HIDE = 0;
         public const int SW_MINIMIZE = 6;
 
         /// <summary>
         /// Prints the caption and text; the box is answered with OK at once.
         /// </summary>
-        public static int MessageBox(IntPtr owner, string text, string caption, int type)
+        public static void MessageBox(IntPtr owner, string text, string caption, int type)
         {
             Console.WriteLine("[MessageBox] " + caption + ": " + text + " [确定]");
-            return IDOK;
         }
 
         /// <summary>

@@ -25,7 +25,6 @@ namespace YooAsset
 
         public EOperationStatus Status { get; private set; }
         public string Error { get; private set; }
-        public bool IsDone => Status == EOperationStatus.Succeed || Status == EOperationStatus.Failed;
         public override bool keepWaiting => Advance();
 
         protected void Begin()
@@ -71,7 +70,7 @@ namespace YooAsset
                 waiting = body.Current as AsyncOperation;
                 if (waiting == null)
                 {
-                    return !IsDone;
+                    return Status == EOperationStatus.Processing;
                 }
             }
             return false;

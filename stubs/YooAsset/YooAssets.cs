@@ -58,7 +58,7 @@ namespace YooAsset
             PackageName = packageName;
         }
 
-        public string PackageName { get; }
+        internal string PackageName { get; }
 
         public InitializationOperation InitializeAsync(HostPlayModeParameters parameters)
         {

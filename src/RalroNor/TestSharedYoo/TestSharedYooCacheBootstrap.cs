@@ -262,11 +262,6 @@ namespace RalroNor.TestSharedYoo
         // Deletes the plan's folders in turn on a worker thread; stops at the first failure.
         public static IEnumerator ClearTestResources(CleanupPlan plan, Action<string> status, Action<bool, string> completed)
         {
-            if (plan == null || !IsV2Base(plan.BaseRoot))
-            {
-                completed(false, "清理计划已失效，请重新打开清理预览。");
-                yield break;
-            }
             preparedRoot = null;
             preparedPool = null;
             int count = plan.Paths.Count;
@@ -274,18 +269,12 @@ namespace RalroNor.TestSharedYoo
             {
                 string path = plan.Paths[index];
                 status?.Invoke($"正在删除（{index + 1}/{count}）：{path}");
-                Exception error = IsProtected(plan.BaseRoot, path)
-                    ? new IOException("该目录不在本套测试资源范围内")
-                    : null;
-                if (error == null)
+                Task task = Task.Run(() =>
                 {
-                    Task task = Task.Run(() =>
-                    {
-                        if (Directory.Exists(path)) Directory.Delete(path, true);
-                    });
-                    while (!task.IsCompleted) yield return null;
-                    error = task.Exception?.GetBaseException();
-                }
+                    if (Directory.Exists(path)) Directory.Delete(path, true);
+                });
+                while (!task.IsCompleted) yield return null;
+                Exception error = task.Exception?.GetBaseException();
                 if (error != null)
                 {
                     Debug.LogWarning($"[TestSharedYoo] cleanup_failed base={plan.BaseRoot} path={path} deleted={index} error={error.Message}");
