@@ -166,7 +166,7 @@ namespace Tests.Jobs
             }
         }
 
-        public static string LauncherExe => Built("Launcher.exe", "example/bin/Debug/net48");
+        public static string LauncherExe => Path.Combine(RepoRoot, "example", "bin", "Debug", "net48", "Launcher.exe");
         public static string GameServerExe => Built("GameServer.exe", "stubs/GameServer/bin/Debug/net48");
 
         private static string Built(string name, string fallback)
@@ -255,10 +255,27 @@ namespace Tests.Jobs
             {
                 Player = new LineLog("player" + (players.Count + 1));
             }
-            player = Spawn(LauncherExe, line, Player, true);
+            player = Spawn(PlayerCopy(), line, Player, true);
             players.Add(player);
             input = new StreamWriter(player.StandardInput.BaseStream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
             return Player;
+        }
+
+        // The player's output folder copied under the temporary root: the launcher's start-up
+        // handshake closes every other launcher started from the same path.
+        private string PlayerCopy()
+        {
+            string built = Path.GetDirectoryName(LauncherExe), copy = Path.Combine(Root, "player");
+            if (!Directory.Exists(copy))
+            {
+                foreach (string file in Directory.GetFiles(built, "*", SearchOption.AllDirectories))
+                {
+                    string target = copy + file.Substring(built.Length);
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    File.Copy(file, target);
+                }
+            }
+            return Path.Combine(copy, "Launcher.exe");
         }
 
         private Process Spawn(string exe, string args, LineLog log, bool withInput)

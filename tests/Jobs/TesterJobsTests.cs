@@ -20,23 +20,11 @@ namespace Tests.Jobs
         private const string SelfUpdateRoot = "updatetest.example/extraspare/download/";
         private const string BuildRecords = "203.0.113.10_8000/records/all";
 
-        // Runs a session; a session that another launcher's start closed (output ended without a
-        // quit of its own) is run again.
         private static void Run(Action<PlayerSession> body)
         {
-            for (int attempt = 1; ; attempt++)
+            using (var s = new PlayerSession())
             {
-                using (var s = new PlayerSession())
-                {
-                    try
-                    {
-                        body(s);
-                        return;
-                    }
-                    catch (XunitException) when (attempt < 3 && s.HasExited && !s.Player.Contains(@"^\[Application\] 退出"))
-                    {
-                    }
-                }
+                body(s);
             }
         }
 

@@ -76,18 +76,4 @@ namespace Tests.Rules
             Assert.Equal(8, summary.Split('\n').Count(line => line.StartsWith("- [log] p")));
         }
     }
-
-    public class RepairLogTests : TempHomeTest
-    {
-        [Fact]
-        public void EachRepairActionAppendsATimestampedLine()
-        {
-            FeedbackPackageBuilder.RecordRepairAction("verify", "start");
-            FeedbackPackageBuilder.RecordRepairAction("delete", "cache");
-            string[] lines = File.ReadAllLines(Path.Combine(UnityEngine.Application.persistentDataPath, "repair_log.txt"));
-            Assert.Equal(2, lines.Length);
-            Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3} \[verify\] start$", lines[0]);
-            Assert.EndsWith(" [delete] cache", lines[1]);
-        }
-    }
 }

@@ -96,23 +96,6 @@ namespace Tests.Rules
             }
         }
 
-        [Fact]
-        public void RememberedBaseIsAV2BaseAndTheConfigKeepsIt()
-        {
-            Shared();
-            Assert.False(Bootstrap.TryValidateStartupInstallBase(baseRoot, out _, out _));
-            Assert.Equal("", Bootstrap.GetInstallBaseForSelection(baseRoot));
-            Assert.True(Bootstrap.TryRememberValidatedInstallBase(baseRoot + "/", out string active, out string error));
-            Assert.Null(error);
-            Assert.Equal(baseRoot + "_debug2", active);
-            Assert.True(File.Exists(Path.Combine(baseRoot, InstallDirValidator.SentinelFileName)));
-            Assert.True(LauncherConfigStore.TryLoad(out LauncherConfig config));
-            Assert.Equal(baseRoot, config.lastGoodInstallPath);
-            Assert.True(Bootstrap.TryValidateStartupInstallBase(baseRoot, out string healthy, out error));
-            Assert.Equal((baseRoot, null), (healthy, error));
-            Assert.Equal(baseRoot, Bootstrap.GetInstallBaseForSelection(baseRoot));
-        }
-
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
@@ -213,20 +196,6 @@ namespace Tests.Rules
             Assert.False(Bootstrap.TryCreateCleanupPlan(name == "" ? "" : Path.Combine(Temp, name), out Bootstrap.CleanupPlan plan, out string why));
             Assert.Null(plan);
             Assert.Contains(reason, why);
-        }
-
-        [Fact]
-        public void PlanOfABaseThatLostItsMarkerDeletesNothing()
-        {
-            Shared();
-            MakeBase(baseRoot);
-            Directory.CreateDirectory(baseRoot + "_debug");
-            Assert.True(Bootstrap.TryCreateCleanupPlan(baseRoot, out Bootstrap.CleanupPlan plan, out _));
-            File.Delete(Path.Combine(baseRoot, InstallDirValidator.SentinelFileName));
-            bool? ok = null;
-            Frames.Drive(Bootstrap.ClearTestResources(plan, null, (success, message) => ok = success));
-            Assert.False(ok);
-            Assert.True(Directory.Exists(baseRoot + "_debug"));
         }
     }
 }

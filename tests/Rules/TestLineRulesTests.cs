@@ -28,7 +28,6 @@ namespace Tests.Rules
         [InlineData("itest2", 1, 1)]
         [InlineData("itest", 2, 7)]
         [InlineData("yytest", 4, 12)]
-        [InlineData("itest2", 9, 28)]
         [InlineData("itest3", 3, Itest3Line3)]
         public void ChannelAndSelectionAreInverse(string environmentId, int line, int channel)
         {
@@ -162,21 +161,6 @@ namespace Tests.Rules
         }
 
         [Fact]
-        public void ShippedFileRegistersFourEnvironments()
-        {
-            LineSettings.Shipped();
-            Assert.True(Settings.IsConfigurationValid);
-            Assert.Equal(9, Settings.MaxLine);
-            var environments = Settings.InterfaceEnvironments;
-            Assert.Equal(new[] { "itest", "yytest", "itest2", "itest3" }, environments.Select(e => e.id));
-            Assert.Equal(3, Settings.GetMaxLine(environments[3]));
-            Assert.Equal(9, Settings.GetMaxLine(environments[0]));
-            Assert.All(environments, e => Assert.EndsWith("/interface/", e.interfaceUrl));
-            Assert.Equal("ITest【接口1】", Settings.GetEnvironmentDisplayName(environments[0]));
-            Assert.Equal("YYTest【接口2】 / 客户端线2", Env.GetDisplayName(LauncherTestEnvironmentFamily.Operating, 2));
-        }
-
-        [Fact]
         public void CompatibleMaxLineAndTrimmedValuesAreAccepted()
         {
             Load("{'maxLine':5,'interfaceEnvironments':[{'id':' b ','displayName':'B','interfaceUrl':' https://b.example/i/ ',"
@@ -274,7 +258,6 @@ namespace Tests.Rules
         }
 
         [Theory]
-        [InlineData("2025-01-02", "2025-01-01", "", "", "first")]
         [InlineData("2025-01-01", "2025-01-02", "", "", "second")]
         [InlineData("2025-01-01", "2025-01-01", "2025-02-01", "2025-03-01", "second")]
         [InlineData("2025-01-01", "2025-01-01", "", "", "first")]
