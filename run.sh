@@ -19,7 +19,7 @@ for dir in ${GAME_INSTALL_DIRS:-}; do
     install -m 755 "$here/stubs/Game/Catchfish.run" "$dir/Catchfish.run"
 done
 export MONO_IOMAP=all
-mono "$here/stubs/GameServer/bin/Debug/net48/GameServer.exe" "$data" "$port" > "${GAME_SERVER_LOG:-/tmp/gameserver.log}" 2>&1 &
+mono "$here/stubs/GameServer/bin/Debug/net48/GameServer.exe" "$data" "$port" > /tmp/gameserver.log 2>&1 &
 server=$!
 trap 'kill $server 2>/dev/null || true' EXIT
 export UNITY_STANDIN_WEB="http://127.0.0.1:$port"

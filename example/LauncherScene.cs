@@ -5,7 +5,7 @@ namespace Player
 {
     /// <summary>
     /// The launcher scene: the formal pages (install, custom install, loading), the tester's
-    /// channel screen and the alert and version dialogs, wired into InstallerEntry.
+    /// channel screen and the alert dialog, wired into InstallerEntry.
     /// </summary>
     internal static class LauncherScene
     {
@@ -13,7 +13,6 @@ namespace Player
         {
             GameObject root = Ui.Node("UIRoot", null);
             root.AddComponent<UIRoot>();
-            Ui.Node("Camera", root.transform).AddComponent<Camera>();
             Transform center = Ui.Node("CenterAnchor", root.transform).AddComponent<UIAnchor>().transform;
             Transform pop = Ui.Node("AutoPopAnchor", root.transform).AddComponent<UIAnchor>().transform;
 
@@ -49,13 +48,11 @@ namespace Player
             entry.m_progress = Ui.Node("progress", entry.m_progressBg.transform).AddComponent<UISprite>();
             entry.m_progress.width = 0;
             entry.progressBarLight = Ui.Node("progress_light", entry.m_progressBg.transform);
-            entry.progressBarLight.AddComponent<UISprite>();
             entry.m_percent = Ui.Label("lab_percent", loading, "");
             entry.btnCustomer = Ui.Button("btn_customer", loading, "在线客服");
             entry.btnFixed = Ui.Button("btn_fixed", loading, "修复");
             entry.btnOfficialAccount = Ui.Button("btn_official_account", loading, "官方公众号");
             entry.officialTexture = Ui.Node("official_texture", loading, false);
-            entry.officialTexture.AddComponent<UITexture>();
             Ui.Label("Label", entry.officialTexture.transform, "微信扫码关注官方公众号");
 
             BuildChannelTest(launcher.transform, entry);
@@ -65,12 +62,6 @@ namespace Player
             alert.btn = btn;
             alert.close = close;
             alert.txt = txt;
-
-            GameObject version = Ui.Dialog("VersionPanel", pop, out btn, out close, out txt);
-            VersionPanel versionPanel = version.AddComponent<VersionPanel>();
-            versionPanel.btn = btn;
-            versionPanel.close = close;
-            versionPanel.txt = txt;
         }
 
         /// <summary>
@@ -91,7 +82,6 @@ namespace Player
 
             GameObject nodeSelect = Ui.Node("node_select", s, false);
             nodeSelect.AddComponent<UISprite>();
-            nodeSelect.AddComponent<BoxCollider>();
             Ui.Toggle("0", nodeSelect.transform, "正式");
             Ui.Toggle("3", nodeSelect.transform, "定向");
             Ui.Toggle("4", nodeSelect.transform, "线路");

@@ -48,9 +48,7 @@ namespace Player
         // Inputs start hidden; the launcher shows them with their options.
         public static UIInput Input(string name, Transform parent)
         {
-            GameObject go = Node(name, parent, false);
-            go.AddComponent<BoxCollider>();
-            return go.AddComponent<UIInput>();
+            return Node(name, parent, false).AddComponent<UIInput>();
         }
 
         /// <summary>A panel with a message label "txt", a confirm button "btn" and a cancel button "close".</summary>

@@ -8,42 +8,36 @@ using UnityEngine;
 
 public static class CrashSightAgent
 {
-    private static bool debugMode;
-    private static string appId = "";
-    private static string appVersion = "";
-    private static string serverUrl = "";
-    private static string userId = "";
+    private static string appId;
+    private static string appVersion;
+    private static string serverUrl;
+    private static string userId;
 
     public static bool IsInitialized { get; private set; }
 
     public static void ConfigDebugMode(bool enable)
     {
-        debugMode = enable;
     }
 
     public static void SetAppVersion(string version)
     {
-        appVersion = version ?? "";
+        appVersion = version;
     }
 
     public static void ConfigCrashServerUrl(string url)
     {
-        serverUrl = url ?? "";
+        serverUrl = url;
     }
 
     public static void InitWithAppId(string id, bool isDebug)
     {
-        appId = id ?? "";
+        appId = id;
         IsInitialized = true;
-        if (debugMode || isDebug)
-        {
-            Console.WriteLine("[CrashSight] initialized app=" + appId + " version=" + appVersion + " server=" + serverUrl);
-        }
     }
 
     public static void SetUserId(string id)
     {
-        userId = id ?? "";
+        userId = id;
     }
 
     public static void ReportException(string name, string message, string stackTrace)
@@ -55,14 +49,6 @@ public static class CrashSightAgent
             .AppendLine(stackTrace)
             .ToString();
         Console.Write(report);
-        try
-        {
-            Directory.CreateDirectory(Application.persistentDataPath);
-            File.AppendAllText(Path.Combine(Application.persistentDataPath, "CrashSight-reports.log"), report);
-        }
-        catch (Exception e)
-        {
-            Console.WriteLine("[CrashSight] report not saved: " + e.Message);
-        }
+        File.AppendAllText(Path.Combine(Application.persistentDataPath, "CrashSight-reports.log"), report);
     }
 }

@@ -37,7 +37,7 @@ namespace Common.Util
         /// </summary>
         public static string GetMD5String(string text)
         {
-            return GetMd5String(Encoding.UTF8.GetBytes(text ?? string.Empty), true);
+            return GetMd5String(Encoding.UTF8.GetBytes(text), true);
         }
 
         public static string GetFileMd5(string path)

@@ -47,7 +47,6 @@ namespace Framework.Util
                 {
                     throw new ExtractionSpaceException(spaceError);
                 }
-                Directory.CreateDirectory(folder);
             });
 
             try
@@ -58,22 +57,11 @@ namespace Framework.Util
                     yield break;
                 }
 
-                string root = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 long done = 0;
                 var frame = Stopwatch.StartNew();
                 foreach (ZipEntry entry in zip.Entries)
                 {
-                    failure = Run(() =>
-                    {
-                        if (string.IsNullOrEmpty(password))
-                        {
-                            entry.Extract(root, ExtractExistingFileAction.OverwriteSilently);
-                        }
-                        else
-                        {
-                            entry.ExtractWithPassword(root, ExtractExistingFileAction.OverwriteSilently, password);
-                        }
-                    });
+                    failure = Run(() => entry.ExtractWithPassword(folder, ExtractExistingFileAction.OverwriteSilently, password));
                     if (failure != null)
                     {
                         error?.Invoke(failure);

@@ -30,18 +30,13 @@ namespace RalroNor
             try
             {
                 string fullPath = Path.GetFullPath(executablePath);
-                var startInfo = new ProcessStartInfo(fullPath, arguments ?? string.Empty)
+                var startInfo = new ProcessStartInfo(fullPath, arguments)
                 {
                     UseShellExecute = false,
                     WorkingDirectory = Path.GetDirectoryName(fullPath)
                 };
                 using (Process process = Process.Start(startInfo))
                 {
-                    if (process == null)
-                    {
-                        error = "进程未启动：" + fullPath;
-                        return false;
-                    }
                     processId = process.Id;
                 }
                 error = null;
@@ -184,7 +179,7 @@ namespace RalroNor
         /// </summary>
         public sealed class LauncherExitRequest : IDisposable
         {
-            private List<Process> processes;
+            private readonly List<Process> processes;
 
             internal LauncherExitRequest(List<Process> processes)
             {
@@ -193,13 +188,6 @@ namespace RalroNor
 
             public bool TryGetCompletion(out bool exited, out string error)
             {
-                exited = false;
-                if (processes == null)
-                {
-                    error = "退出请求已释放";
-                    return false;
-                }
-
                 try
                 {
                     exited = true;
@@ -225,8 +213,7 @@ namespace RalroNor
 
             public void Dispose()
             {
-                processes?.ForEach(process => process.Dispose());
-                processes = null;
+                processes.ForEach(process => process.Dispose());
             }
         }
     }

@@ -15,8 +15,7 @@ namespace RalroNor
         {
             NetworkInterface adapter = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(item =>
                 item.OperationalStatus == OperationalStatus.Up &&
-                item.NetworkInterfaceType != NetworkInterfaceType.Loopback &&
-                item.GetPhysicalAddress().GetAddressBytes().Length > 0);
+                item.NetworkInterfaceType != NetworkInterfaceType.Loopback);
             return adapter == null ? string.Empty : adapter.GetPhysicalAddress().ToString();
         }
     }

@@ -66,12 +66,6 @@ namespace RalroNor
                     }
                 }
             }
-            if (AppUpdate.moduleNameArray.Count == 0 || tags.Count == 0)
-            {
-                Debug.LogWarning($"[YooAssetInit] nothing to download: modules={AppUpdate.moduleNameArray.Count} labels={tags.Count}");
-                yield break;
-            }
-
             string cacheRoot = Global.GetReourceRoot() + "/Catchfish_Data/yoo/";
             var downloaders = new List<ResourceDownloaderOperation>();
             var downloaderModules = new List<string>();

@@ -2,6 +2,7 @@
 // in code, running frames, keys, clicks and hovers, the "screen" as text, and the console the
 // player reads commands from. Used only by the player (example/) and the tests.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -143,7 +144,8 @@ namespace UnityEngine.StandIn
         }
 
         // Each active object holding a label, toggle or input, as "path: text", in hierarchy
-        // order; a toggle shows [x] or [ ] and the text of its child label.
+        // order; a toggle shows [x] or [ ] and the text of its child label (every toggle the
+        // scenes make has one).
         public static string Show()
         {
             var sb = new StringBuilder();
@@ -165,7 +167,7 @@ namespace UnityEngine.StandIn
                     {
                         shown.Add(child);
                     }
-                    text = (toggle.value ? "[x] " : "[ ] ") + (child != null ? child.text : label != null ? label.text : "");
+                    text = (toggle.value ? "[x] " : "[ ] ") + (child != null ? child.text : "");
                 }
                 else if (input != null)
                 {
@@ -186,46 +188,24 @@ namespace UnityEngine.StandIn
 
     public static class HostConsole
     {
-        private static readonly Queue<string> lines = new Queue<string>();
-        private static bool ended;
+        private static readonly BlockingCollection<string> lines = new BlockingCollection<string>();
 
         // Each line typed on the player's console; null marks the end of input.
         public static void Post(string line)
         {
-            lock (lines)
+            if (line == null)
             {
-                if (line == null)
-                {
-                    ended = true;
-                }
-                else
-                {
-                    lines.Enqueue(line);
-                }
-                Monitor.PulseAll(lines);
+                lines.CompleteAdding();
+            }
+            else
+            {
+                lines.Add(line);
             }
         }
 
-        public static bool TryTakeCommand(out string line)
-        {
-            lock (lines)
-            {
-                line = lines.Count > 0 ? lines.Dequeue() : null;
-                return line != null;
-            }
-        }
+        public static bool TryTakeCommand(out string line) => lines.TryTake(out line);
 
         // Blocks until the next line; null at the end of input.
-        public static string ReadLine()
-        {
-            lock (lines)
-            {
-                while (lines.Count == 0 && !ended)
-                {
-                    Monitor.Wait(lines);
-                }
-                return lines.Count > 0 ? lines.Dequeue() : null;
-            }
-        }
+        public static string ReadLine() => lines.TryTake(out string line, Timeout.Infinite) ? line : null;
     }
 }

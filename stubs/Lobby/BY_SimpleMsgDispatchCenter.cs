@@ -13,7 +13,6 @@ namespace Lobby.Net
     {
         private readonly List<NetCommandBase> m_commands = new List<NetCommandBase>();
         private DispatcherInitInfo m_info;
-        private bool m_linked;
 
         public void Init(DispatcherInitInfo info)
         {
@@ -28,25 +27,11 @@ namespace Lobby.Net
 
         public void StartAction()
         {
-            if (m_info == null || m_linked)
+            Debug.Log("HTTP dispatcher linked: " + m_info.m_strURL);
+            foreach (var cmd in m_commands)
             {
-                return;
+                cmd.OnLink();
             }
-            if (m_info.m_type == DispatcherInitInfo.DispathcerType.HTTP)
-            {
-                m_linked = true;
-                Debug.Log("HTTP dispatcher linked: " + m_info.m_strURL);
-                foreach (var cmd in m_commands.ToArray())
-                {
-                    cmd.OnLink();
-                }
-            }
-        }
-
-        internal void Stop()
-        {
-            m_linked = false;
-            m_commands.Clear();
         }
     }
 }

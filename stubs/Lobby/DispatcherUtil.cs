@@ -12,19 +12,13 @@ namespace New.PokerCommon.Util
 
         internal static void Register(string key, BY_SimpleMsgDispatchCenter dispatcher)
         {
-            DestorySocketDispatcher(key);
             s_dispatchers[key] = dispatcher;
         }
 
-        // Stops the dispatcher kept under the key and removes it; an unknown key does nothing.
+        // Removes the dispatcher kept under the key; an unknown key does nothing.
         public static void DestorySocketDispatcher(string key)
         {
-            BY_SimpleMsgDispatchCenter dispatcher;
-            if (key != null && s_dispatchers.TryGetValue(key, out dispatcher))
-            {
-                s_dispatchers.Remove(key);
-                dispatcher.Stop();
-            }
+            s_dispatchers.Remove(key);
         }
     }
 }

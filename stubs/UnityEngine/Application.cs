@@ -156,7 +156,7 @@ namespace UnityEngine
             string basePath = Path.Combine(StandIn.Host.PlayerFolder, "Resources", path);
             if (typeof(T) == typeof(TextAsset))
             {
-                foreach (string ext in new[] { ".json", ".txt", ".bytes" })
+                foreach (string ext in new[] { ".json", ".txt" })
                 {
                     if (File.Exists(basePath + ext))
                     {

@@ -7,11 +7,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class YieldInstruction
-    {
-    }
-
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal readonly MonoBehaviour Owner;
         internal readonly Stack<IEnumerator> Stack = new Stack<IEnumerator>();
@@ -27,23 +23,24 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
+    // Both waits count real time: there is no time scale here.
+    public class WaitForSeconds
     {
         internal readonly float Seconds;
 
         public WaitForSeconds(float seconds) => Seconds = seconds;
     }
 
-    public class WaitForSecondsRealtime : YieldInstruction
+    public sealed class WaitForSecondsRealtime : WaitForSeconds
     {
-        internal readonly float Seconds;
-
-        public WaitForSecondsRealtime(float time) => Seconds = time;
+        public WaitForSecondsRealtime(float time) : base(time)
+        {
+        }
     }
 
-    public class AsyncOperation : YieldInstruction
+    public abstract class AsyncOperation
     {
-        public virtual bool isDone => true;
+        public abstract bool isDone { get; }
     }
 
     public abstract class CustomYieldInstruction : IEnumerator
@@ -119,10 +116,6 @@ namespace UnityEngine
                 {
                     co.Until = Time.realtimeSinceStartup + ws.Seconds;
                 }
-                else if (y is WaitForSecondsRealtime wr)
-                {
-                    co.Until = Time.realtimeSinceStartup + wr.Seconds;
-                }
                 return;
             }
         }
@@ -136,7 +129,6 @@ namespace UnityEngine
             switch (co.Wait)
             {
                 case WaitForSeconds _:
-                case WaitForSecondsRealtime _:
                     return Time.realtimeSinceStartup >= co.Until;
                 case Coroutine other:
                     return other.Done;
@@ -157,7 +149,9 @@ namespace UnityEngine
                 {
                     continue;
                 }
-                if (Object.IsNull(co.Owner) || !co.Owner.gameObject.activeInHierarchy)
+                // A deactivated owner's coroutines were stopped when it was deactivated
+                // (StopInactiveCoroutines); a destroyed owner's stop here.
+                if (Object.IsNull(co.Owner))
                 {
                     co.Done = true;
                 }

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's JsonUtility: the public and [SerializeField] fields of
-// [Serializable] classes, arrays and lists; keys missing from the text keep the field's
-// default, unknown keys are ignored, properties are not serialized.
+// [Serializable] classes and arrays of them, of strings and of primitives; keys missing from the
+// text keep the field's default, unknown keys are ignored, properties are not serialized.
+// Fields() is also what Object.Instantiate copies.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -30,16 +31,7 @@ namespace UnityEngine
             {
                 return default(T);
             }
-            JToken token;
-            try
-            {
-                token = JToken.Parse(json);
-            }
-            catch (JsonException e)
-            {
-                throw new ArgumentException("JSON parse error: " + e.Message, e);
-            }
-            return (T)FromToken(token, typeof(T), null);
+            return (T)FromToken(JToken.Parse(json), typeof(T), null);
         }
 
         // The public and [SerializeField] fields of supported types, base class fields first.
@@ -54,23 +46,14 @@ namespace UnityEngine
                 .Where(f => (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && !f.IsNotSerialized && !f.IsInitOnly && Supported(f.FieldType));
         }
 
-        private static Type ElementType(Type t)
+        // Enums are kept for Instantiate, which copies the enum fields of NGUI's widgets.
+        private static bool Supported(Type t)
         {
             if (t.IsArray)
             {
-                return t.GetElementType();
+                return Supported(t.GetElementType());
             }
-            return t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) ? t.GetGenericArguments()[0] : null;
-        }
-
-        private static bool Supported(Type t)
-        {
-            Type element = ElementType(t);
-            if (element != null)
-            {
-                return ElementType(element) == null && Supported(element);
-            }
-            return t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(decimal) || typeof(Object).IsAssignableFrom(t)
+            return t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)
                 || (t.IsSerializable && !t.IsAbstract && !typeof(Delegate).IsAssignableFrom(t) && !t.IsGenericType && !typeof(IEnumerable).IsAssignableFrom(t));
         }
 
@@ -80,21 +63,16 @@ namespace UnityEngine
             {
                 return new JValue((string)value ?? "");
             }
-            if (type.IsEnum)
-            {
-                return new JValue(Convert.ToInt64(value));
-            }
-            if (type.IsPrimitive || type == typeof(decimal))
+            if (type.IsPrimitive)
             {
                 return new JValue(value);
             }
-            Type element = ElementType(type);
-            if (element != null)
+            if (type.IsArray)
             {
                 var array = new JArray();
                 foreach (object item in (IEnumerable)value ?? new object[0])
                 {
-                    array.Add(ToToken(item, element));
+                    array.Add(ToToken(item, type.GetElementType()));
                 }
                 return array;
             }
@@ -110,6 +88,7 @@ namespace UnityEngine
             return obj;
         }
 
+        // The element types read are strings and classes, so a missing element is null.
         private static object FromToken(JToken token, Type type, object existing)
         {
             if (token.Type == JTokenType.Null)
@@ -120,32 +99,22 @@ namespace UnityEngine
             {
                 return token.Type == JTokenType.String ? (string)token : token.ToString(Formatting.None);
             }
-            if (type.IsEnum)
-            {
-                return token.Type == JTokenType.String ? Enum.Parse(type, (string)token, true) : Enum.ToObject(type, (long)token);
-            }
-            if (type.IsPrimitive || type == typeof(decimal))
+            if (type.IsPrimitive)
             {
                 return token.ToObject(type);
             }
-            Type element = ElementType(type);
-            if (element != null)
+            if (type.IsArray)
             {
                 if (!(token is JArray array))
                 {
                     return existing;
                 }
-                var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(element));
-                foreach (JToken item in array)
+                Type element = type.GetElementType();
+                Array result = Array.CreateInstance(element, array.Count);
+                for (int i = 0; i < array.Count; i++)
                 {
-                    list.Add(FromToken(item, element, DefaultOf(element)));
+                    result.SetValue(FromToken(array[i], element, null), i);
                 }
-                if (!type.IsArray)
-                {
-                    return list;
-                }
-                Array result = Array.CreateInstance(element, list.Count);
-                list.CopyTo(result, 0);
                 return result;
             }
             if (!(token is JObject json))
@@ -162,7 +131,5 @@ namespace UnityEngine
             }
             return target;
         }
-
-        private static object DefaultOf(Type t) => t.IsValueType ? Activator.CreateInstance(t) : null;
     }
 }

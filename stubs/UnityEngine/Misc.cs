@@ -15,9 +15,9 @@ namespace UnityEngine
     {
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
 
-        public static float Min(float a, float b) => a < b ? a : b;
+        public static float Min(float a, float b) => Math.Min(a, b);
 
-        public static int Min(int a, int b) => a < b ? a : b;
+        public static int Min(int a, int b) => Math.Min(a, b);
 
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
     }
@@ -170,55 +170,20 @@ namespace UnityEngine
         RightWindows
     }
 
+    // Keys are pressed on the frame thread, between frames (Host.PressKeys from the player's
+    // per-frame callback), so no lock is needed.
     public static class Input
     {
-        private static readonly HashSet<KeyCode> pending = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
 
-        public static bool GetKeyDown(KeyCode key)
-        {
-            lock (pending)
-            {
-                return down.Contains(key);
-            }
-        }
+        public static bool GetKeyDown(KeyCode key) => down.Contains(key);
 
-        public static bool GetKey(KeyCode key) => GetKeyDown(key);
+        public static bool GetKey(KeyCode key) => down.Contains(key);
 
-        internal static void Press(KeyCode[] keys)
-        {
-            lock (pending)
-            {
-                pending.UnionWith(keys);
-            }
-        }
+        internal static void Press(KeyCode[] keys) => down.UnionWith(keys);
 
-        internal static void BeginFrame()
-        {
-            lock (pending)
-            {
-                down.Clear();
-                down.UnionWith(pending);
-                pending.Clear();
-            }
-        }
-
-        internal static void EndFrame()
-        {
-            lock (pending)
-            {
-                down.Clear();
-            }
-        }
-
-        internal static void Clear()
-        {
-            lock (pending)
-            {
-                pending.Clear();
-                down.Clear();
-            }
-        }
+        // Called when a frame ends and on reset.
+        internal static void Clear() => down.Clear();
     }
 
     public class BoxCollider : Component

@@ -38,16 +38,11 @@ namespace UnityEngine
 
         public override int GetHashCode() => base.GetHashCode();
 
-        public static T Instantiate<T>(T original) where T : Object
+        public static GameObject Instantiate(GameObject original)
         {
-            GameObject go = original as GameObject ?? (original as Component)?.gameObject;
-            if (go == null)
-            {
-                throw new ArgumentException("The Object you want to instantiate is null or not a GameObject or component.");
-            }
             var map = new Dictionary<Object, Object>();
-            GameObject clone = CloneTree(go, null, map);
-            clone.name = go.name + "(Clone)";
+            GameObject clone = CloneTree(original, null, map);
+            clone.name = original.name + "(Clone)";
             foreach (var pair in map)
             {
                 if (pair.Key is Component oc && !(pair.Key is Transform))
@@ -56,7 +51,7 @@ namespace UnityEngine
                 }
             }
             PlayerLoop.Activate(clone);
-            return (T)map[original];
+            return clone;
         }
 
         private static GameObject CloneTree(GameObject src, Transform parent, Dictionary<Object, Object> map)
@@ -89,43 +84,22 @@ namespace UnityEngine
         }
 
         // Copies the fields Unity would serialize, remapping references to objects of the cloned
-        // hierarchy to their clones.
+        // hierarchy to their clones. The widgets cloned have no array or list fields.
         private static void CopyFields(Component src, Component dst, Dictionary<Object, Object> map)
         {
             foreach (FieldInfo f in JsonUtility.Fields(src.GetType()))
             {
-                f.SetValue(dst, Remap(f.GetValue(src), map));
+                object value = f.GetValue(src);
+                if (value is Object o && map.TryGetValue(o, out Object clone))
+                {
+                    value = clone;
+                }
+                f.SetValue(dst, value);
             }
         }
 
-        private static object Remap(object value, Dictionary<Object, Object> map)
-        {
-            if (value is Object o)
-            {
-                return map.TryGetValue(o, out Object m) ? m : o;
-            }
-            if (value is Array a)
-            {
-                var copy = (Array)a.Clone();
-                for (int i = 0; i < copy.Length; i++)
-                {
-                    copy.SetValue(Remap(copy.GetValue(i), map), i);
-                }
-                return copy;
-            }
-            if (value is IList list && value.GetType().IsGenericType)
-            {
-                var copy = (IList)Activator.CreateInstance(value.GetType());
-                foreach (object item in list)
-                {
-                    copy.Add(Remap(item, map));
-                }
-                return copy;
-            }
-            return value;
-        }
-
-        public static void Destroy(Object obj)
+        // The code destroys whole objects only.
+        public static void Destroy(GameObject obj)
         {
             if (!IsNull(obj))
             {
@@ -266,18 +240,12 @@ namespace UnityEngine
 
         public GameObject gameObject => m_GameObject;
 
-        public Transform transform => m_GameObject == null ? null : m_GameObject.transform;
+        public Transform transform => m_GameObject.transform;
 
         public override string name
         {
-            get { return m_GameObject == null ? m_Name : m_GameObject.name; }
-            set
-            {
-                if (m_GameObject != null)
-                {
-                    m_GameObject.name = value;
-                }
-            }
+            get { return m_GameObject.name; }
+            set { m_GameObject.name = value; }
         }
 
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
@@ -340,7 +308,8 @@ namespace UnityEngine
             }
         }
 
-        internal void Attach(Transform p)
+        // Takes the object out of its parent's children, or out of the roots.
+        internal void Detach()
         {
             if (m_Parent != null)
             {
@@ -350,6 +319,12 @@ namespace UnityEngine
             {
                 PlayerLoop.RemoveRoot(gameObject);
             }
+            m_Parent = null;
+        }
+
+        internal void Attach(Transform p)
+        {
+            Detach();
             m_Parent = p;
             if (p != null)
             {

@@ -19,7 +19,7 @@ namespace UnityEngine
         }
 
         private static readonly List<GameObject> roots = new List<GameObject>();
-        private static readonly List<Object> destroyQueue = new List<Object>();
+        private static readonly List<GameObject> destroyQueue = new List<GameObject>();
         private static readonly List<PendingInvoke> invokes = new List<PendingInvoke>();
         private static readonly Dictionary<string, MethodInfo> methods = new Dictionary<string, MethodInfo>();
         internal static bool Loading;
@@ -134,7 +134,7 @@ namespace UnityEngine
 
         internal static void StopInactiveCoroutines() => Coroutines.StopWhere(mb => !mb.gameObject.activeInHierarchy);
 
-        internal static void QueueDestroy(Object obj)
+        internal static void QueueDestroy(GameObject obj)
         {
             if (!destroyQueue.Contains(obj))
             {
@@ -146,42 +146,29 @@ namespace UnityEngine
         {
             while (destroyQueue.Count > 0)
             {
-                Object obj = destroyQueue[0];
+                GameObject obj = destroyQueue[0];
                 destroyQueue.RemoveAt(0);
                 DestroyNow(obj);
             }
         }
 
-        private static void DestroyNow(Object obj)
+        private static void DestroyNow(GameObject go)
         {
-            if (obj.m_Destroyed)
+            if (go.m_Destroyed)
             {
                 return;
             }
-            if (obj is GameObject go)
+            var all = new List<GameObject>();
+            Walk(go.transform, all);
+            foreach (GameObject g in all)
             {
-                var all = new List<GameObject>();
-                Walk(go.transform, all);
-                foreach (GameObject g in all)
+                foreach (Component c in g.m_Components.ToArray())
                 {
-                    foreach (Component c in g.m_Components.ToArray())
-                    {
-                        DestroyComponent(c);
-                    }
-                    g.m_Destroyed = true;
+                    DestroyComponent(c);
                 }
-                go.transform.Attach(null);
-                roots.Remove(go);
+                g.m_Destroyed = true;
             }
-            else if (obj is Component c && !(c is Transform))
-            {
-                DestroyComponent(c);
-                c.gameObject.m_Components.Remove(c);
-            }
-            else
-            {
-                obj.m_Destroyed = true;
-            }
+            go.transform.Detach();
         }
 
         private static void DestroyComponent(Component c)
@@ -292,7 +279,6 @@ namespace UnityEngine
                 return false;
             }
             Time.NextFrame();
-            Input.BeginFrame();
             List<MonoBehaviour> all = Behaviours();
             foreach (MonoBehaviour mb in all)
             {
@@ -315,7 +301,7 @@ namespace UnityEngine
             RunInvokes();
             Coroutines.Tick();
             FlushDestroy();
-            Input.EndFrame();
+            Input.Clear();
             if (QuitRequested)
             {
                 Quit();

@@ -3,7 +3,9 @@
 // waiting on it asks whether to keep waiting; HTTP goes through UnityWebRequest.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -76,12 +78,20 @@ namespace YooAsset
             return false;
         }
 
-        /// <summary>Sends a GET; after the yielded wait, the request holds the answer.</summary>
-        internal static UnityWebRequest Get(string url, out AsyncOperation operation)
+        /// <summary>GETs the url and hands the body's text to read; an HTTP failure fails the operation.</summary>
+        protected IEnumerator Fetch(string url, Action<string> read)
         {
-            var request = UnityWebRequest.Get(url);
-            operation = request.SendWebRequest();
-            return request;
+            using (var request = UnityWebRequest.Get(url))
+            {
+                yield return request.SendWebRequest();
+                string error = Fault(request, url);
+                if (error != null)
+                {
+                    Fail(error);
+                    yield break;
+                }
+                read(request.downloadHandler.text);
+            }
         }
 
         internal static string Fault(UnityWebRequest request, string url)
@@ -104,14 +114,8 @@ namespace YooAsset
 
         protected override IEnumerator Run()
         {
-            if (string.IsNullOrEmpty(parameters.RemoteAddress) || string.IsNullOrEmpty(parameters.CacheRoot))
-            {
-                Fail("remote address and cache root are required");
-                yield break;
-            }
-            Directory.CreateDirectory(parameters.CacheRoot);
             package.Parameters = parameters;
-            package.Manifest = null;
+            yield break;
         }
     }
 
@@ -129,23 +133,7 @@ namespace YooAsset
 
         protected override IEnumerator Run()
         {
-            string url = package.RemoteUrl(package.PackageName + ".version");
-            using (var request = Get(url + "?t=" + DateTime.UtcNow.Ticks, out var wait))
-            {
-                yield return wait;
-                string error = Fault(request, url);
-                string version = error == null ? request.downloadHandler.text.Trim() : null;
-                if (error == null && version.Length == 0)
-                {
-                    error = url + ": empty version file";
-                }
-                if (error != null)
-                {
-                    Fail(error);
-                    yield break;
-                }
-                PackageVersion = version;
-            }
+            return Fetch(package.RemoteUrl(package.PackageName + ".version"), text => PackageVersion = text.Trim());
         }
     }
 
@@ -164,42 +152,33 @@ namespace YooAsset
         protected override IEnumerator Run()
         {
             string url = package.RemoteUrl(package.PackageName + "_" + version + ".json");
-            using (var request = Get(url, out var wait))
+            return Fetch(url, text =>
             {
-                yield return wait;
-                string error = Fault(request, url);
-                if (error != null)
-                {
-                    Fail(error);
-                    yield break;
-                }
-                var manifest = JsonUtility.FromJson<PackageManifest>(request.downloadHandler.text);
+                var manifest = JsonUtility.FromJson<PackageManifest>(text);
                 if (manifest?.bundles == null)
                 {
                     Fail(url + ": no bundle list");
-                    yield break;
                 }
-                package.Manifest = manifest;
-            }
+                else
+                {
+                    package.Manifest = manifest;
+                }
+            });
         }
     }
 
     public class ResourceDownloaderOperation : YooOperation
     {
         readonly ResourcePackage package;
-        readonly System.Collections.Generic.List<BundleInfo> bundles;
+        readonly List<BundleInfo> bundles;
         readonly int failedTryAgain;
-        long finishedBytes;
 
-        internal ResourceDownloaderOperation(ResourcePackage package, System.Collections.Generic.List<BundleInfo> bundles, int failedTryAgain)
+        internal ResourceDownloaderOperation(ResourcePackage package, List<BundleInfo> bundles, int failedTryAgain)
         {
             this.package = package;
             this.bundles = bundles;
-            this.failedTryAgain = Math.Max(0, failedTryAgain);
-            foreach (var bundle in bundles)
-            {
-                TotalDownloadBytes += bundle.size;
-            }
+            this.failedTryAgain = failedTryAgain;
+            TotalDownloadBytes = bundles.Sum(bundle => bundle.size);
         }
 
         public int TotalDownloadCount => bundles.Count;
@@ -211,29 +190,32 @@ namespace YooAsset
 
         public void BeginDownload()
         {
-            if (Status == EOperationStatus.None)
-            {
-                Begin();
-            }
+            Begin();
         }
 
         internal static bool IsCached(ResourcePackage package, BundleInfo bundle)
         {
-            var file = new FileInfo(package.CachePath(bundle.name));
-            return file.Exists && file.Length == bundle.size
-                && Md5(File.ReadAllBytes(file.FullName)).Equals(bundle.md5, StringComparison.OrdinalIgnoreCase);
+            string path = package.CachePath(bundle.name);
+            return File.Exists(path) && Matches(bundle, File.ReadAllBytes(path));
         }
 
-        static string Md5(byte[] data)
+        /// <summary>Whether the data has the bundle's size and md5.</summary>
+        static bool Matches(BundleInfo bundle, byte[] data)
         {
+            if (data.Length != bundle.size)
+            {
+                return false;
+            }
             using (var md5 = MD5.Create())
             {
-                return BitConverter.ToString(md5.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
+                string hash = BitConverter.ToString(md5.ComputeHash(data)).Replace("-", "");
+                return hash.Equals(bundle.md5, StringComparison.OrdinalIgnoreCase);
             }
         }
 
         protected override IEnumerator Run()
         {
+            long finishedBytes = 0;
             string failures = null;
             foreach (var bundle in bundles)
             {
@@ -241,8 +223,9 @@ namespace YooAsset
                 for (int attempt = 0; attempt <= failedTryAgain; attempt++)
                 {
                     string url = package.RemoteUrl(bundle.name);
-                    using (var request = Get(url, out var wait))
+                    using (var request = UnityWebRequest.Get(url))
                     {
+                        var wait = request.SendWebRequest();
                         while (!wait.isDone)
                         {
                             CurrentDownloadBytes = finishedBytes + Math.Min((long)request.downloadedBytes, bundle.size);
@@ -278,23 +261,16 @@ namespace YooAsset
         /// <summary>Checks size and md5, then writes the bundle into the cache; null on success.</summary>
         string Store(BundleInfo bundle, byte[] data)
         {
-            if (data == null || data.Length != bundle.size)
+            if (!Matches(bundle, data))
             {
-                return $"{bundle.name}: size {data?.Length ?? 0}, expected {bundle.size}";
-            }
-            if (!Md5(data).Equals(bundle.md5, StringComparison.OrdinalIgnoreCase))
-            {
-                return $"{bundle.name}: md5 mismatch";
+                return $"{bundle.name}: {data.Length} bytes do not match the manifest's size {bundle.size} and md5";
             }
             string path = package.CachePath(bundle.name);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            string temp = path + ".tmp";
-            File.WriteAllBytes(temp, data);
-            if (File.Exists(path))
-            {
-                File.Delete(path);
-            }
-            File.Move(temp, path);
+            // Written under ".tmp" first, so an interrupted write is never a bundle file.
+            File.WriteAllBytes(path + ".tmp", data);
+            File.Delete(path);
+            File.Move(path + ".tmp", path);
             return null;
         }
     }

@@ -16,27 +16,14 @@ namespace YooAsset
 {
     public static class YooAssets
     {
-        static readonly Dictionary<string, ResourcePackage> packages = new Dictionary<string, ResourcePackage>();
-        static bool initialized;
-
         public static void Initialize()
         {
-            initialized = true;
         }
 
-        /// <summary>The package of that name, created on first call.</summary>
+        /// <summary>A new package of that name.</summary>
         public static ResourcePackage CreatePackage(string packageName)
         {
-            if (!initialized)
-            {
-                throw new InvalidOperationException("YooAssets.Initialize has not been called");
-            }
-            if (!packages.TryGetValue(packageName, out var package))
-            {
-                package = new ResourcePackage(packageName);
-                packages.Add(packageName, package);
-            }
-            return package;
+            return new ResourcePackage(packageName);
         }
     }
 
@@ -82,14 +69,10 @@ namespace YooAsset
         /// </summary>
         public ResourceDownloaderOperation CreateResourceDownloader(string[] tags, int failedTryAgain)
         {
-            if (Manifest == null)
-            {
-                throw new InvalidOperationException($"package {PackageName}: manifest not loaded");
-            }
             var list = new List<BundleInfo>();
             foreach (var tag in tags)
             {
-                foreach (var bundle in Manifest.bundles ?? new BundleInfo[0])
+                foreach (var bundle in Manifest.bundles)
                 {
                     if (!list.Contains(bundle) && bundle.tags != null && Array.IndexOf(bundle.tags, tag) >= 0
                         && !ResourceDownloaderOperation.IsCached(this, bundle))
@@ -103,15 +86,11 @@ namespace YooAsset
 
         internal string RemoteUrl(string file)
         {
-            return Parameters.RemoteAddress.TrimEnd('/') + "/" + file;
+            return Parameters.RemoteAddress + "/" + file;
         }
 
         internal string CachePath(string bundleName)
         {
-            if (bundleName.Contains("..") || System.IO.Path.IsPathRooted(bundleName))
-            {
-                throw new ArgumentException("bad bundle name: " + bundleName);
-            }
             return System.IO.Path.Combine(Parameters.CacheRoot, bundleName);
         }
     }

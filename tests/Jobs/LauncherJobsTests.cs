@@ -20,10 +20,12 @@ namespace Tests.Jobs
 
         private static byte[] Bytes(string text) => Encoding.UTF8.GetBytes(text);
 
+        private static readonly (string, byte[])[] Core = { ("core.txt", Bytes("core")) };
+
         // A saved config pointing at <root>/install, an earlier install there (its Catchfish.run:
         // the game stand-in, or a plain file that cannot run), and the usual server answers with
-        // these core files (one by default).
-        private static string Installed(PlayerSession s, bool runnableGame, params (string, byte[])[] files)
+        // one core file; returns the install folder and the catalog text.
+        private static (string install, string catalog) Installed(PlayerSession s, bool runnableGame)
         {
             string install = s.Folder("install");
             if (runnableGame)
@@ -35,8 +37,7 @@ namespace Tests.Jobs
                 File.WriteAllBytes(Path.Combine(install, "Catchfish.run"), new byte[0]);
             }
             s.WriteConfig(install);
-            s.StandardServer(files.Length > 0 ? files : new[] { ("core.txt", Bytes("core")) });
-            return install;
+            return (install, s.StandardServer(Core));
         }
 
         [Fact]
@@ -91,8 +92,7 @@ namespace Tests.Jobs
         {
             using (var s = new PlayerSession())
             {
-                string install = Installed(s, true);
-                string catalog = s.Catalog(("core.txt", Bytes("core")));
+                (string install, string catalog) = Installed(s, true);
                 File.WriteAllText(Path.Combine(install, "core.txt"), "changed");
                 File.WriteAllText(Path.Combine(install, "check_version_md5"), "verified:" + PlayerSession.Md5(Bytes(catalog)));
                 long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
@@ -152,7 +152,7 @@ namespace Tests.Jobs
         {
             using (var s = new PlayerSession())
             {
-                s.StandardServer(("core.txt", Bytes("core")));
+                s.StandardServer(Core);
                 string install = s.Folder("custom");
                 File.WriteAllBytes(Path.Combine(install, "Catchfish.run"), new byte[0]);
                 string shown = Regex.Escape(install.Replace('/', '\\'));
@@ -182,8 +182,8 @@ namespace Tests.Jobs
         {
             using (var s = new PlayerSession())
             {
-                string install = Installed(s, false);
-                string catalog = s.Catalog(("kept.txt", Bytes("same")), ("data/changed.txt", Bytes("new text")), ("data/added.txt", Bytes("added")));
+                string install = Installed(s, false).install;
+                string catalog = s.Catalog(new[] { ("kept.txt", Bytes("same")), ("data/changed.txt", Bytes("new text")), ("data/added.txt", Bytes("added")) });
                 File.WriteAllText(Path.Combine(install, "kept.txt"), "same");
                 Directory.CreateDirectory(Path.Combine(install, "data"));
                 File.WriteAllText(Path.Combine(install, "data", "changed.txt"), "old text");
@@ -203,7 +203,7 @@ namespace Tests.Jobs
         {
             using (var s = new PlayerSession())
             {
-                string install = Installed(s, false);
+                string install = Installed(s, false).install;
                 s.VersionAnswer(new { version = "202601010000", updateMode = 1 });
                 s.WriteData(Dl + "Norlatra3dInstaller_Update_10000.exe202601010000",
                     "#!/bin/sh\necho installed > \"$(dirname \"$0\")/installer_ran.txt\"\n");
@@ -244,13 +244,12 @@ namespace Tests.Jobs
         {
             using (var s = new PlayerSession())
             {
-                string install = Installed(s, true);
+                string install = Installed(s, true).install;
                 string yoo = Path.Combine(install, "Catchfish_Data", "yoo");
                 const string version = "202501020000";
                 s.PreDownloadAnswer(new { version, isUnZip = 1, isDownLoadZip = 1, isSilentDownLoadZip = 1, downloadMoudle = "modA|modB" });
                 byte[] zipA = PasswordZip("modA/bundle.bin", Bytes("bundle A"));
-                File.WriteAllBytes(s.WriteData(Dl + "prozip/modA_" + version + ".zip", zipA), zipA);
-                File.Copy(Path.Combine(s.Data, Dl + "prozip/modA_" + version + ".zip"), Path.Combine(Directory.CreateDirectory(yoo).FullName, "modA_" + version + ".zip"));
+                File.Copy(s.WriteData(Dl + "prozip/modA_" + version + ".zip", zipA), Path.Combine(Directory.CreateDirectory(yoo).FullName, "modA_" + version + ".zip"));
                 File.WriteAllText(Path.Combine(yoo, "package_202412010000.zip"), "old");
                 byte[] zipB = new byte[200000];
                 new Random(7).NextBytes(zipB);
@@ -279,7 +278,7 @@ namespace Tests.Jobs
         {
             using (var s = new PlayerSession())
             {
-                string install = Installed(s, false);
+                string install = Installed(s, false).install;
                 s.VersionAnswer(new { version = "202501010000", updateMode = 0, isLaunchDownloadRes = 1, moduleList = "|roomA", strLabelResNewRoom = "newroom" });
                 byte[] room = Bytes("room bundle"), hall = Bytes("hall bundle");
                 const string package = "update.fishgame.example/update/roomA/";
@@ -309,10 +308,11 @@ namespace Tests.Jobs
         {
             using (var s = new PlayerSession())
             {
-                string install = Installed(s, true);
+                string install = Installed(s, true).install;
                 s.Start(Args);
                 s.Expect(@"^runApp " + Regex.Escape(install) + "/Catchfish.run$");
                 s.Expect(@"\[LaunchInfo\] 游戏本体启动成功", 15);
+                s.Expect(@"^\[LaunchTrack\]:.*&eventReason=2&");
                 string[] args = File.ReadAllLines(Path.Combine(install, "launch_args.txt"));
                 Assert.Equal("-10000-202501010000", args[0]);
                 Assert.Matches(@"^NEWINSTALLER-LaunchToClient==[A-Za-z0-9+/]{40,}={0,2}$", args[1]);
@@ -327,14 +327,14 @@ namespace Tests.Jobs
         {
             using (var s = new PlayerSession())
             {
-                string install = Installed(s, false);
+                string install = Installed(s, false).install;
                 File.Delete(Path.Combine(s.Data, "update.fishgame.example/update/catalog.dat"));
                 s.Start(Args);
                 s.WaitScreen("Loading/btn_fixed");
                 s.Send("click btn_fixed");
                 s.WaitScreen("AlertPanel/txt: 当前正在资源校验中，请稍后再试$");
                 s.Send("click " + Alert + "btn");
-                s.Catalog(("core.txt", Bytes("core")));
+                s.Catalog(Core);
                 s.Expect("游戏进程未成功检测到启动", 15);
                 Assert.True(File.Exists(Path.Combine(install, "check_version_md5")));
                 s.Send("click " + Alert + "btn");
@@ -397,6 +397,7 @@ namespace Tests.Jobs
                 s.WaitScreen("AlertPanel/txt: 将收集日志、崩溃、设备及网络信息。");
                 s.Send("click " + Alert + "btn");
                 string clipboard = s.Expect(@"^\[剪贴板\] ", 90);
+                string id = s.Expect("^反馈包编号: ");
                 s.WaitScreen("AlertPanel/txt: 反馈包已生成，摘要已复制。");
                 string zipPath = Directory.GetFiles(Path.Combine(s.PersistentDataPath, "Feedback"), "Feedback_*.zip").Single();
                 using (ZipFile zip = ZipFile.Read(zipPath))
@@ -406,7 +407,9 @@ namespace Tests.Jobs
                     Assert.Contains(zip.EntryFileNames, n => n == "launcher/Player.log");
                     using (var reader = new StreamReader(zip["summary.txt"].OpenReader(), Encoding.UTF8))
                     {
-                        Assert.Equal(reader.ReadLine(), clipboard.Substring("[剪贴板] ".Length));
+                        string[] summary = reader.ReadToEnd().Split('\n');
+                        Assert.Equal(summary[0], clipboard.Substring("[剪贴板] ".Length));
+                        Assert.Equal(summary[4], id);
                     }
                 }
             }
@@ -417,7 +420,7 @@ namespace Tests.Jobs
         {
             using (var s = new PlayerSession())
             {
-                Installed(s, false, ("core.txt", Bytes("core")));
+                Installed(s, false);
                 s.WriteData("interface.fishgame.example/version/reportLaunch.do", "ok");
                 s.Start(Args);
                 s.WaitScreen("AlertPanel/txt: 游戏进程未成功检测到启动");

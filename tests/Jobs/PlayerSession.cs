@@ -167,12 +167,13 @@ namespace Tests.Jobs
         }
 
         public static string LauncherExe => Path.Combine(RepoRoot, "example", "bin", "Debug", "net48", "Launcher.exe");
-        public static string GameServerExe => Built("GameServer.exe", "stubs/GameServer/bin/Debug/net48");
-
-        private static string Built(string name, string fallback)
+        public static string GameServerExe
         {
-            string beside = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
-            return File.Exists(beside) ? beside : Path.Combine(RepoRoot, fallback, name);
+            get
+            {
+                string beside = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GameServer.exe");
+                return File.Exists(beside) ? beside : Path.Combine(RepoRoot, "stubs/GameServer/bin/Debug/net48", "GameServer.exe");
+            }
         }
 
         // ---- game-server data folder ----
@@ -189,13 +190,17 @@ namespace Tests.Jobs
 
         private static string Json(object answer) => answer as string ?? JsonConvert.SerializeObject(answer);
 
-        // The version-control answer (AppUpdate's ResponseInfo), a string or an object serialized to JSON.
-        public void VersionAnswer(object answer) => WriteData("interface.fishgame.example/version/getControlLaunchVersion.do", Json(answer));
+        // The formal channel's interface host and core update folder.
+        public const string FormalInterface = "interface.fishgame.example", FormalUpdate = "update.fishgame.example/update";
 
-        public void ResourceServerAnswer(string folder = "A") => WriteData("interface.fishgame.example/data/getResDownloadServer.do", folder);
+        // The version-control answer (AppUpdate's ResponseInfo), a string or an object serialized to JSON.
+        public void VersionAnswer(object answer, string host = FormalInterface) => WriteData(host + "/version/getControlLaunchVersion.do", Json(answer));
+
+        // Resource folder A.
+        public void ResourceServerAnswer(string host = FormalInterface) => WriteData(host + "/data/getResDownloadServer.do", "A");
 
         // The pre-download answer (PreDownloadManger's ResponseInfo).
-        public void PreDownloadAnswer(object answer) => WriteData("interface.fishgame.example/version/getProDownloadVersion.do", Json(answer));
+        public void PreDownloadAnswer(object answer, string host = FormalInterface) => WriteData(host + "/version/getProDownloadVersion.do", Json(answer));
 
         public static string Md5(byte[] data)
         {
@@ -205,33 +210,33 @@ namespace Tests.Jobs
             }
         }
 
-        // The core catalog "name|md5|size" and each file at update/<name>_<md5>; returns the catalog text.
-        public string Catalog(params (string name, byte[] content)[] files)
+        // The core catalog "name|md5|size" and each file at <update>/<name>_<md5>; returns the catalog text.
+        public string Catalog((string name, byte[] content)[] files, string update = FormalUpdate)
         {
             var text = new StringBuilder();
             foreach ((string name, byte[] content) in files)
             {
                 string md5 = Md5(content);
                 text.Append(name).Append('|').Append(md5).Append('|').Append(content.Length).Append('\n');
-                WriteData("update.fishgame.example/update/" + name + "_" + md5, content);
+                WriteData(update + "/" + name + "_" + md5, content);
             }
-            WriteData("update.fishgame.example/update/catalog.dat", text.ToString());
+            WriteData(update + "/catalog.dat", text.ToString());
             return text.ToString();
         }
 
-        // The usual answers of a formal launch with nothing to update: resource folder A, no new
-        // version, the given catalog files, no pre-download.
-        public void StandardServer(params (string name, byte[] content)[] files)
+        // The usual answers of a launch with nothing to update: resource folder A, no new version,
+        // the given catalog files, no pre-download; returns the catalog text.
+        public string StandardServer((string name, byte[] content)[] files, string host = FormalInterface, string update = FormalUpdate)
         {
-            ResourceServerAnswer();
-            VersionAnswer(new { version = "202501010000", updateMode = 0, isLaunchDownloadRes = 0 });
-            Catalog(files);
-            PreDownloadAnswer(new { version = "1", isUnZip = 0, isDownLoadZip = 0, isSilentDownLoadZip = 0, downloadMoudle = "" });
+            ResourceServerAnswer(host);
+            VersionAnswer(new { version = "202501010000", updateMode = 0, isLaunchDownloadRes = 0 }, host);
+            PreDownloadAnswer(new { version = "1", isUnZip = 0, isDownLoadZip = 0, isSilentDownLoadZip = 0, downloadMoudle = "" }, host);
+            return Catalog(files, update);
         }
 
         // ---- processes ----
 
-        public void StartServer()
+        private void StartServer()
         {
             if (server != null)
             {
@@ -313,11 +318,11 @@ namespace Tests.Jobs
         public string Expect(string pattern, double seconds = 10) => Player.Expect(pattern, seconds);
 
         // Sends "show" and returns the screen it prints ("path: text" lines). Expect's position is kept.
-        public string Show(double seconds = 10)
+        public string Show()
         {
             int from = Player.Count;
             Send("show");
-            int end = Player.WaitFor(new Regex("^$"), from, seconds, "end of show",
+            int end = Player.WaitFor(new Regex("^$"), from, 10, "end of show",
                 i => i == from || ScreenLine.IsMatch(Player[i - 1]));
             int start = end;
             while (start > from && ScreenLine.IsMatch(Player[start - 1]))
@@ -362,8 +367,6 @@ namespace Tests.Jobs
             }
             return true;
         }
-
-        public bool HasExited => player.HasExited;
 
         public int PlayerId => player.Id;
 
@@ -433,20 +436,17 @@ namespace Tests.Jobs
             }
         }
 
-        // Processes started from a path under the temporary root (game stand-ins the player started).
-        public int[] ProcessesUnderRoot()
+        // Processes started with this session's HOME: the games its players started, wherever the
+        // game file lies.
+        private int[] ProcessesWithHome()
         {
             var found = new List<int>();
             foreach (string dir in Directory.GetDirectories("/proc"))
             {
-                if (!int.TryParse(Path.GetFileName(dir), out int pid))
-                {
-                    continue;
-                }
                 try
                 {
-                    string argv0 = File.ReadAllText(Path.Combine(dir, "cmdline")).Split('\0')[0];
-                    if (argv0.StartsWith(Root + "/", StringComparison.Ordinal))
+                    if (int.TryParse(Path.GetFileName(dir), out int pid)
+                        && ("\0" + File.ReadAllText(Path.Combine(dir, "environ"))).Contains("\0HOME=" + Home + "\0"))
                     {
                         found.Add(pid);
                     }
@@ -461,7 +461,7 @@ namespace Tests.Jobs
         public void Dispose()
         {
             players.ForEach(Kill);
-            foreach (int pid in ProcessesUnderRoot())
+            foreach (int pid in ProcessesWithHome())
             {
                 try
                 {

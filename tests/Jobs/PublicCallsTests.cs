@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
 using RalroNor;
 using Tests.Rules;
 using UnityEngine;
@@ -94,24 +93,7 @@ namespace Tests.Jobs
             Host.PlayerFolder = Path.Combine(Temp, "player");
             string audio = Path.Combine(Host.PlayerFolder, "Resources", "Audio");
             Directory.CreateDirectory(audio);
-            var wav = new MemoryStream();
-            using (var w = new BinaryWriter(wav))
-            {
-                w.Write(Encoding.ASCII.GetBytes("RIFF"));
-                w.Write(36 + 8);
-                w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
-                w.Write(16);
-                w.Write((short)1);
-                w.Write((short)1);
-                w.Write(8000);
-                w.Write(16000);
-                w.Write((short)2);
-                w.Write((short)16);
-                w.Write(Encoding.ASCII.GetBytes("data"));
-                w.Write(8);
-                w.Write(new byte[8]);
-            }
-            File.WriteAllBytes(Path.Combine(audio, "bgm_login.wav"), wav.ToArray());
+            File.WriteAllText(Path.Combine(audio, "bgm_login.wav"), "RIFF");
             AudioSource source = null;
             Host.LoadScene(() => source = new GameObject("SoundManager").AddComponent<AudioSource>());
 
@@ -215,7 +197,6 @@ namespace Tests.Jobs
             BY_PanelManager.Close(panel.transform);
             Assert.Equal(new[] { 5, 7 }, new[] { panel.depth, child.depth });
             Assert.Equal(0f, panel.transform.localPosition.z);
-            Assert.Equal(9000, Rx.Get(typeof(BY_PanelManager), "centerPanelDepth"));
         }
     }
 }

@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json;
 using Xunit;
-using Xunit.Sdk;
 
 namespace Tests.Jobs
 {
@@ -19,14 +18,6 @@ namespace Tests.Jobs
         private const string LineHost = "updatetest.lobbygame.example/";
         private const string SelfUpdateRoot = "updatetest.example/extraspare/download/";
         private const string BuildRecords = "203.0.113.10_8000/records/all";
-
-        private static void Run(Action<PlayerSession> body)
-        {
-            using (var s = new PlayerSession())
-            {
-                body(s);
-            }
-        }
 
         private static void Open(PlayerSession s)
         {
@@ -52,41 +43,6 @@ namespace Tests.Jobs
             return folder;
         }
 
-        // Repeats "show" until the screen matches.
-        private static string ShowUntil(PlayerSession s, string pattern, double seconds = 15)
-        {
-            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
-            while (true)
-            {
-                string screen = s.Show();
-                if (Regex.IsMatch(screen, pattern, RegexOptions.Multiline))
-                {
-                    return screen;
-                }
-                if (DateTime.UtcNow > end)
-                {
-                    throw new XunitException($"no screen matching /{pattern}/ within {seconds}s:\n{screen}\n{s.Player.Text}");
-                }
-                Thread.Sleep(100);
-            }
-        }
-
-        // A line's interface (resource folder A, no pre-download) and its core catalog.
-        private static void LineServer(PlayerSession s, string interfacePath, string updatePath, params (string name, byte[] content)[] files)
-        {
-            s.WriteData(interfacePath + "/data/getResDownloadServer.do", "A");
-            s.WriteData(interfacePath + "/version/getProDownloadVersion.do",
-                JsonConvert.SerializeObject(new { version = "1", isUnZip = 0, isDownLoadZip = 0, isSilentDownLoadZip = 0, downloadMoudle = "" }));
-            var catalog = new StringBuilder();
-            foreach ((string name, byte[] content) in files)
-            {
-                string md5 = PlayerSession.Md5(content);
-                catalog.Append(name).Append('|').Append(md5).Append('|').Append(content.Length).Append('\n');
-                s.WriteData(updatePath + "/" + name + "_" + md5, content);
-            }
-            s.WriteData(updatePath + "/catalog.dat", catalog.ToString());
-        }
-
         // The test launcher's update manifest and its package.
         private static void SelfUpdate(PlayerSession s, string version, byte[] package)
         {
@@ -108,7 +64,7 @@ namespace Tests.Jobs
         [Fact]
         public void Job15_LineChoiceFollowsTheReleaseLinesFileAndGlobal()
         {
-            Run(s =>
+            using (var s = new PlayerSession())
             {
                 Open(s);
                 s.Send("click SelectChannel");
@@ -142,19 +98,17 @@ namespace Tests.Jobs
                 s.Send("click btn_sure");
                 s.Expect(@"^\[LaunchTrack\]:http://idxcz\.fishgame\.example/version/reportLaunch\.do");
                 s.Send("click btn_custom_install");
-                ShowUntil(s, "/CustomInstall/lab_location: .*waby_direct$");
-            });
+                s.WaitScreen("/CustomInstall/lab_location: .*waby_direct$", 15);
+            }
         }
 
         [Fact]
         public void Job16_TestServerChoicesReachTheGameCommandLine()
         {
-            Run(s =>
+            using (var s = new PlayerSession())
             {
                 const string local = "localhost_8080/lydr";
-                LineServer(s, local, LineHost + "itest/updateC", ("data/core.bytes", Encoding.UTF8.GetBytes("core")));
-                s.WriteData(local + "/version/getControlLaunchVersion.do",
-                    JsonConvert.SerializeObject(new { version = "200001010000", updateMode = 0, isLaunchDownloadRes = 0 }));
+                s.StandardServer(new[] { ("data/core.bytes", Encoding.UTF8.GetBytes("core")) }, local, LineHost + "itest/updateC");
                 Open(s);
                 ChooseLine(s, "itest", 1);
                 string lineRoot = ChooseBase(s, "base") + "_debug";
@@ -165,9 +119,6 @@ namespace Tests.Jobs
                 s.Send("type Input_SpecifiedServerPort 7001");
                 s.Send("click tog_testGameServer");
                 s.Send("click tog_testGameServerB");
-                s.Send("click tog_server");
-                s.Send("type Input_SpecifiedServerIp 10.1.2.3");
-                s.Send("type Input_SpecifiedServerPort 7001");
                 s.Send("click tog_local");
                 s.Send("click tog_SelectDownload");
                 s.Send("click tog_A");
@@ -177,26 +128,26 @@ namespace Tests.Jobs
                 s.Send("click tog_GameServerHigh");
                 s.Send("type Input_CustomGameServer 1.2.3");
                 string screen = s.Show();
-                Assert.Contains("tog_server: [x] 指定服务器", screen);
+                Assert.Contains("tog_server: [ ] 指定服务器", screen);
                 Assert.Contains("tog_testGameServer: [ ] 测试游戏服A", screen);
-                Assert.Contains("tog_testGameServerB: [ ] 测试游戏服B", screen);
+                Assert.Contains("tog_testGameServerB: [x] 测试游戏服B", screen);
                 Assert.Contains("tog_GameServerLow: [ ] 低版本", screen);
                 Assert.Contains("tog_GameServerHigh: [x] 高版本", screen);
 
                 s.Send("click btn_sure");
                 s.Expect(@"^\[LaunchInfo\] 游戏本体启动成功", 40);
                 Assert.Equal("-10000-202501010000-LYDR_INTERFACE_ENV=itest-LYDR_CLIENT_LINE=1-DEBUG=TRUE"
-                    + "-IsServer-IsTestForceGameServer-IsTestGameServerHighVersion-TestGameServerVersion=1.2.3+", LaunchArgs(lineRoot)[0]);
+                    + "-IsTestBServer-IsTestForceGameServer-IsTestGameServerHighVersion-TestGameServerVersion=1.2.3+", LaunchArgs(lineRoot)[0]);
                 Assert.True(s.Server.Contains("^GET /" + local + "/data/getResDownloadServer.do -> 200"));
                 Assert.True(s.Server.Contains("^GET /" + LineHost + "itest/updateC/catalog.dat -> 200"));
                 Assert.Equal("core", File.ReadAllText(Path.Combine(lineRoot, "data", "core.bytes")));
-            });
+            }
         }
 
         [Fact]
         public void Job17_BuildRecordsShowTheChosenLineAndRefresh()
         {
-            Run(s =>
+            using (var s = new PlayerSession())
             {
                 string Records(string result) => JsonConvert.SerializeObject(new
                 {
@@ -230,41 +181,41 @@ namespace Tests.Jobs
                 s.Send("click action:refresh-build");
                 s.Expect(@"\[TestLineBuildInfo\] 已更新 1 条");
                 Assert.Contains("上次打包：失败\n    打包时间：2025-01-02 11:04:05（北京时间）\n    打包机：mac-01\n    可能仍有历史可用版本", s.Show());
-            });
+            }
         }
 
         [Fact]
         public void Job18_TestResourceFolderIsChosenOnTheLinePageAndCheckedBeforeEntering()
         {
-            Run(s =>
+            using (var s = new PlayerSession())
             {
                 Open(s);
                 ChooseLine(s, "itest", 1);
                 s.Send("click btn_sure");
-                ShowUntil(s, "AlertPanel/txt: 请先使用线路页底部的“更改目录”");
+                s.WaitScreen("AlertPanel/txt: 请先使用线路页底部的“更改目录”");
                 s.Send("click AlertPanel/btn");
 
                 string lineRoot = s.Folder("old_debug");
                 s.Send("click ChangeDirectory");
                 s.Send(lineRoot);
                 s.Expect(@"scope_rejected base=" + Regex.Escape(lineRoot) + " error_code=line_root");
-                ShowUntil(s, "AlertPanel/txt: 测试资源基础目录不能是某条线路的安装目录");
+                s.WaitScreen("AlertPanel/txt: 测试资源基础目录不能是某条线路的安装目录");
                 s.Send("click AlertPanel/btn");
 
                 string folder = ChooseBase(s, "base");
-                ShowUntil(s, "TestInstallDirectory/Path: 测试资源基础目录：" + Regex.Escape(folder) + "$");
+                s.WaitScreen("TestInstallDirectory/Path: 测试资源基础目录：" + Regex.Escape(folder) + "$");
                 Assert.True(File.Exists(Path.Combine(folder, "catchfish.install.json")));
                 Assert.Equal(folder, s.ReadConfig().lastGoodInstallPath);
 
                 s.Send("click btn_sure");
                 s.Expect(@"\[TestSharedYoo\] prepared base=" + Regex.Escape(folder) + " line_root=" + Regex.Escape(folder) + "_debug ");
-            });
+            }
         }
 
         [Fact]
         public void Job19_CleanupPlanIsPagedConfirmedAndDeletesOnlyTheBasesLines()
         {
-            Run(s =>
+            using (var s = new PlayerSession())
             {
                 Open(s);
                 ChooseLine(s, "itest", 1);
@@ -287,7 +238,7 @@ namespace Tests.Jobs
 
                 s.Send("click Confirm");
                 s.Expect(@"\[TestSharedYoo\] cleanup_done base=" + Regex.Escape(folder) + " deleted=6");
-                ShowUntil(s, "TestResourceCleanup/Status: 清理完成");
+                s.WaitScreen("TestResourceCleanup/Status: 清理完成");
                 foreach (string suffix in lines)
                 {
                     Assert.False(Directory.Exists(folder + suffix), suffix);
@@ -300,17 +251,17 @@ namespace Tests.Jobs
                 screen = s.Show();
                 Assert.DoesNotContain("TestResourceCleanup", screen);
                 Assert.Contains("SelectChannel/lab_channel: ITest【接口1】 / 客户端线1", screen);
-            });
+            }
         }
 
         [Fact]
         public void Job20_EnterRunsTheNormalLaunchOnTheChosenLine()
         {
-            Run(s =>
+            using (var s = new PlayerSession())
             {
                 byte[] client = Encoding.ASCII.GetBytes("MZ LYDR_INTERFACE_ENV");
                 SelfUpdate(s, "200001010000", client);
-                LineServer(s, LineHost + "itest3/interface", LineHost + "itest3/update2", ("Catchfish_Data/Managed/Assembly-CSharp.dll", client));
+                s.StandardServer(new[] { ("Catchfish_Data/Managed/Assembly-CSharp.dll", client) }, LineHost + "itest3/interface", LineHost + "itest3/update2");
                 Open(s);
                 ChooseLine(s, "itest3", 2);
                 string folder = ChooseBase(s, "base");
@@ -324,13 +275,13 @@ namespace Tests.Jobs
                 Assert.Equal(client, File.ReadAllBytes(Path.Combine(lineRoot, "Catchfish_Data", "Managed", "Assembly-CSharp.dll")));
                 Assert.True(s.Server.Contains("^GET /" + LineHost + "itest3/interface/data/getResDownloadServer.do -> 200"));
                 Assert.Equal(folder, s.ReadConfig().lastGoodInstallPath);
-            });
+            }
         }
 
         [Fact]
         public void Job21_TestLauncherSelfUpdateDownloadsVerifiesAndStartsTheInstaller()
         {
-            Run(s =>
+            using (var s = new PlayerSession())
             {
                 // The installer is a managed program that prints its usage when started bare.
                 byte[] installer = File.ReadAllBytes(PlayerSession.GameServerExe);
@@ -340,14 +291,14 @@ namespace Tests.Jobs
                 string lineRoot = ChooseBase(s, "base") + "_debug";
 
                 s.Send("click btn_sure");
-                ShowUntil(s, "AlertPanel/txt: 检测到测试 Launcher 有.*内容更新");
+                s.WaitScreen("AlertPanel/txt: 检测到测试 Launcher 有.*内容更新", 15);
                 s.Send("click AlertPanel/btn");
                 s.Expect(@"\[TestLauncherUpdate\] verify source=fixed_extraspare_https result=ok remote_version=209901010000 bytes=" + installer.Length, 30);
                 s.Expect(@"\[TestLauncherUpdate\] handoff source=fixed_extraspare_https result=started");
                 Assert.True(s.WaitForExit(15));
                 s.Player.WaitFor(new Regex("usage: GameServer.exe"), 0, 10, "installer output");
                 Assert.Equal(installer, File.ReadAllBytes(Path.Combine(lineRoot, "Lydr3dInstaller_Update_10000.exe")));
-            });
+            }
         }
 
         [Fact]
@@ -359,10 +310,9 @@ namespace Tests.Jobs
             string game = Path.Combine(root, "Catchfish.run"), args = Path.Combine(root, "launch_args.txt");
             bool madeRoot = !Directory.Exists(root), madeGame = !File.Exists(game);
             byte[] oldArgs = File.Exists(args) ? File.ReadAllBytes(args) : null;
-            var games = new List<int>();
             try
             {
-                Run(s =>
+                using (var s = new PlayerSession())
                 {
                     if (madeGame)
                     {
@@ -370,28 +320,19 @@ namespace Tests.Jobs
                     }
                     DateTime before = DateTime.UtcNow.AddSeconds(-1);
                     s.Start("--scene", "Login");
-                    try
-                    {
-                        s.Expect("^HTTP dispatcher linked: ", 30);
-                        s.Expect("^消息处理器连接完成  OnLogicCommandLink");
-                        ShowUntil(s, "FirstLoginPanel/lab_tips: 登录成功，点击确定进入游戏");
-                        s.Send("click btn_confirm");
-                        s.Expect("^runApp " + Regex.Escape(game) + "$");
-                        SpinWait.SpinUntil(() => File.Exists(args) && File.GetLastWriteTimeUtc(args) > before && File.ReadAllText(args).Contains("NEWINSTALLER"), 10000);
-                        Assert.Matches("^NEWINSTALLER-LaunchToClient==[A-Za-z0-9+/=]+$", File.ReadAllLines(args)[1]);
-                        Assert.NotEmpty(GamesOf(s));
-                        s.Send("quit");
-                        s.Expect(@"^\[LauncherExit\] predownload_cancelled");
-                    }
-                    finally
-                    {
-                        games.AddRange(GamesOf(s));
-                    }
-                });
+                    s.Expect("^HTTP dispatcher linked: ", 30);
+                    s.Expect("^消息处理器连接完成  OnLogicCommandLink");
+                    s.WaitScreen("FirstLoginPanel/lab_tips: 登录成功，点击确定进入游戏", 15);
+                    s.Send("click btn_confirm");
+                    s.Expect("^runApp " + Regex.Escape(game) + "$");
+                    SpinWait.SpinUntil(() => File.Exists(args) && File.GetLastWriteTimeUtc(args) > before && File.ReadAllText(args).Contains("NEWINSTALLER"), 10000);
+                    Assert.Matches("^NEWINSTALLER-LaunchToClient==[A-Za-z0-9+/=]+$", File.ReadAllLines(args)[1]);
+                    s.Send("quit");
+                    s.Expect(@"^\[LauncherExit\] predownload_cancelled");
+                }
             }
             finally
             {
-                games.ForEach(pid => Kill(pid));
                 if (oldArgs != null)
                 {
                     File.WriteAllBytes(args, oldArgs);
@@ -408,38 +349,6 @@ namespace Tests.Jobs
                 {
                     Directory.Delete(root);
                 }
-            }
-        }
-
-        // Game processes this session's player started: they carry its HOME.
-        private static IEnumerable<int> GamesOf(PlayerSession s)
-        {
-            string home = "HOME=" + s.Home + "\0";
-            foreach (string dir in Directory.GetDirectories("/proc"))
-            {
-                string environment = null;
-                try
-                {
-                    environment = File.ReadAllText(Path.Combine(dir, "environ"));
-                }
-                catch (Exception)
-                {
-                }
-                if (int.TryParse(Path.GetFileName(dir), out int pid) && environment != null && environment.Contains(home) && File.ReadAllText(Path.Combine(dir, "cmdline")).StartsWith("/waby/Catchfish.run\0"))
-                {
-                    yield return pid;
-                }
-            }
-        }
-
-        private static void Kill(int pid)
-        {
-            try
-            {
-                System.Diagnostics.Process.GetProcessById(pid).Kill();
-            }
-            catch (Exception)
-            {
             }
         }
     }

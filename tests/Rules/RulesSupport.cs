@@ -109,13 +109,13 @@ namespace Tests.Rules
         }
     }
 
-    // A local HTTP server answering each request with the raw response built from its head.
+    // A local HTTP server answering each request with the raw response the handler builds.
     public sealed class TinyServer : IDisposable
     {
         private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         public readonly List<string> Requests = new List<string>();
 
-        public TinyServer(Func<string, byte[]> handler)
+        public TinyServer(Func<byte[]> handler)
         {
             listener.Start();
             new Thread(() => Serve(handler)) { IsBackground = true }.Start();
@@ -133,7 +133,7 @@ namespace Tests.Rules
             return bytes.ToArray();
         }
 
-        private void Serve(Func<string, byte[]> handler)
+        private void Serve(Func<byte[]> handler)
         {
             try
             {
@@ -152,7 +152,7 @@ namespace Tests.Rules
                         {
                             Requests.Add(head.ToString());
                         }
-                        byte[] answer = handler(head.ToString());
+                        byte[] answer = handler();
                         stream.Write(answer, 0, answer.Length);
                     }
                 }

@@ -34,11 +34,10 @@ namespace Tests.Rules
             }
         }
 
-        private string MakeBase(string folder)
+        private static void MakeBase(string folder)
         {
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, InstallDirValidator.SentinelFileName), "{}");
-            return folder;
         }
 
         private static void Write(string path, string text)

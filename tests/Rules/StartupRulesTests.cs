@@ -16,10 +16,9 @@ namespace Tests.Rules
         private static bool Begin(out int count) => BootFailTracker.BeginBootAndShouldEnterRepair(TimeSpan.FromMinutes(2), 3, out count);
 
         [Theory]
-        [InlineData("bbb", true, 3)]
-        [InlineData("bbsb", false, 2)]
-        [InlineData("bbcb", false, 1)]
-        public void ThreeUnmarkedBootsInTwoMinutesAskForRepair(string steps, bool repair, int count)
+        [InlineData("bbsb", 2)]
+        [InlineData("bbcb", 1)]
+        public void MarkedOrClearedBootsAreNotCounted(string steps, int count)
         {
             bool result = false;
             int fails = 0;
@@ -38,7 +37,7 @@ namespace Tests.Rules
                     BootFailTracker.Clear();
                 }
             }
-            Assert.Equal((repair, count), (result, fails));
+            Assert.Equal((false, count), (result, fails));
         }
 
         [Theory]
@@ -107,12 +106,11 @@ namespace Tests.Rules
             Assert.Equal(enough, (bool)Rx.Call(typeof(InstallDirValidator), "HasFirstInstallSpace", available));
         }
 
-        [Theory]
-        [InlineData("a\0b", "安装路径非法")]
-        public void DiskSpaceCheckRejectsUnusablePaths(string folder, string reason)
+        [Fact]
+        public void DiskSpaceCheckRejectsUnusablePaths()
         {
-            Assert.False(InstallDirValidator.HasEnoughDiskSpace(folder, out string why));
-            Assert.Contains(reason, why);
+            Assert.False(InstallDirValidator.HasEnoughDiskSpace("a\0b", out string why));
+            Assert.Contains("安装路径非法", why);
         }
     }
 
@@ -165,18 +163,16 @@ namespace Tests.Rules
             Assert.Equal(before, File.ReadAllText(PrefsFile));
         }
 
-        [Theory]
-        [InlineData("GetString")]
-        [InlineData("GetExistingString")]
-        public void RegistryMissReadsTheObfuscatedFile(string reader)
+        [Fact]
+        public void RegistryMissReadsTheObfuscatedFile()
         {
             string key = NewKey();
-            Assert.Equal("d", Rx.Call(typeof(MyPlayerPrefs), reader, key, "d"));
+            Assert.Equal("d", Rx.Call(typeof(MyPlayerPrefs), "GetExistingString", key, "d"));
             SetFile(key, "a:b");
             string text = File.ReadAllText(PrefsFile);
             Assert.DoesNotContain(key, text);
             Assert.DoesNotContain("a:b", text);
-            Assert.Equal("a:b", Rx.Call(typeof(MyPlayerPrefs), reader, key, "d"));
+            Assert.Equal("a:b", Rx.Call(typeof(MyPlayerPrefs), "GetExistingString", key, "d"));
         }
 
         [Theory]

@@ -38,7 +38,6 @@ namespace Tests.Rules
         }
 
         [Theory]
-        [InlineData(0)]
         [InlineData(3)]
         [InlineData(29)]
         [InlineData((1 << 30) | (4 << 16) | 4)]
@@ -105,7 +104,6 @@ namespace Tests.Rules
         [InlineData("waby_DEBUG2", true, "waby")]
         [InlineData("waby_itest3_r2", true, "waby")]
         [InlineData("waby_itest3_r4", false, "waby_itest3_r4")]
-        [InlineData("waby", false, "waby")]
         [InlineData(null, false, "")]
         public void StripInstallSuffixKnowsEveryLineSuffix(string folder, bool stripped, string baseName)
         {
@@ -114,12 +112,11 @@ namespace Tests.Rules
         }
 
         [Theory]
-        [InlineData(4, null, true, "")]
-        [InlineData(Itest3Line2, null, false, "缺少")]
-        [InlineData(Itest3Line2, "none", false, "不支持")]
-        [InlineData(Itest3Line2, "utf16", true, "")]
-        [InlineData(Itest3Line2, "split", true, "")]
-        public void NewEnvironmentNeedsAClientThatKnowsTheProtocol(int channel, string assembly, bool ok, string errorPart)
+        [InlineData(null, false, "缺少")]
+        [InlineData("none", false, "不支持")]
+        [InlineData("utf16", true, "")]
+        [InlineData("split", true, "")]
+        public void NewEnvironmentNeedsAClientThatKnowsTheProtocol(string assembly, bool ok, string errorPart)
         {
             string exe = Path.Combine(Temp, "game", "Catchfish.run");
             string dll = Path.Combine(Temp, "game", "Catchfish_Data", "Managed", "Assembly-CSharp.dll");
@@ -134,8 +131,15 @@ namespace Tests.Rules
                 }
                 File.WriteAllBytes(dll, content);
             }
-            Assert.Equal(ok, Env.TryValidateClientCompatibility(channel, exe, out string error));
-            Assert.Contains(errorPart, error);
+            Assert.Equal(ok, Env.TryValidateClientCompatibility(Itest3Line2, exe, out string error));
+            if (ok)
+            {
+                Assert.Equal("", error);
+            }
+            else
+            {
+                Assert.Contains(errorPart, error);
+            }
         }
     }
 

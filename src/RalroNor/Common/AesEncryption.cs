@@ -13,9 +13,9 @@ namespace RalroNor.Common
         /// </summary>
         public static string Encrypt(string text, string key)
         {
-            byte[] keyBytes = Encoding.UTF8.GetBytes(key ?? string.Empty);
+            byte[] keyBytes = Encoding.UTF8.GetBytes(key);
             Array.Resize(ref keyBytes, keyBytes.Length <= 16 ? 16 : keyBytes.Length <= 24 ? 24 : 32);
-            byte[] plain = Encoding.UTF8.GetBytes(text ?? string.Empty);
+            byte[] plain = Encoding.UTF8.GetBytes(text);
             using (Aes aes = Aes.Create())
             {
                 aes.Mode = CipherMode.CBC;

@@ -4,10 +4,11 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Common.Util;
+using Framework.Util;
 using Ionic.Zip;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -37,7 +38,6 @@ namespace RalroNor.Diagnostics
             new[] { "Catchfish_Data", "directory", "key" },
         };
 
-        private static readonly object RepairLogLock = new object();
         private static readonly UTF8Encoding Utf8 = new UTF8Encoding(false);
 
         private DiagnosticManifest manifest;
@@ -55,11 +55,8 @@ namespace RalroNor.Diagnostics
             Debug.Log("[RepairAction] " + line);
             try
             {
-                lock (RepairLogLock)
-                {
-                    Directory.CreateDirectory(Application.persistentDataPath);
-                    File.AppendAllText(RepairLogPath, line + Environment.NewLine, Utf8);
-                }
+                Directory.CreateDirectory(Application.persistentDataPath);
+                File.AppendAllText(RepairLogPath, line + Environment.NewLine, Utf8);
             }
             catch (Exception e)
             {
@@ -185,17 +182,14 @@ namespace RalroNor.Diagnostics
             string staging = stagingPath, target = zipPath;
             task = Task.Run(() =>
             {
-                string temp = target + ".tmp";
-                if (File.Exists(temp)) File.Delete(temp);
                 using (var zip = new ZipFile())
                 {
                     zip.AlternateEncoding = Encoding.UTF8;
                     zip.AlternateEncodingUsage = ZipOption.AsNecessary;
                     zip.UseZip64WhenSaving = Zip64Option.AsNecessary;
                     zip.AddDirectory(staging, "");
-                    zip.Save(temp);
+                    IOHelper.WriteFileAtomically(target, zip.Save);
                 }
-                File.Move(temp, target);
             });
             while (Busy(task)) yield return null;
         }
@@ -216,16 +210,7 @@ namespace RalroNor.Diagnostics
         // Only an install root the launcher has already chosen is read; none is picked here.
         private string ResolveInstallRoot()
         {
-            string root = null;
-            try
-            {
-                if (Global.ResourceRootHasValue()) root = Global.GetReourceRoot();
-            }
-            catch (Exception e)
-            {
-                Fail("install", "GetReourceRoot", e.Message);
-            }
-            if (string.IsNullOrEmpty(root)) root = null;
+            string root = Global.ResourceRootHasValue() ? Global.GetReourceRoot() : null;
             manifest.installPath = PrivacyRedactor.RedactPath(root);
             manifest.installPathExists = root != null && Directory.Exists(root);
             manifest.installPathStatus = root == null ? "安装目录尚未确定" : manifest.installPathExists ? "存在" : "安装目录不存在";
@@ -302,7 +287,7 @@ namespace RalroNor.Diagnostics
                     {
                         category = "crash_dump",
                         path = PrivacyRedactor.RedactPath(dump.FullName),
-                        pathHash = Hash(dump.FullName),
+                        pathHash = MD5Util.GetMD5String(dump.FullName),
                         bytes = dump.Length,
                         lastWriteTimeUtc = dump.LastWriteTimeUtc.ToString("o"),
                         reason = "dump 超过 " + (MaxDumpBytes >> 20) + " MB 上限，未打入 zip"
@@ -401,7 +386,7 @@ namespace RalroNor.Diagnostics
             var tasks = runs.Select(r => Task.Run(() => r.Execute())).ToList();
             var watch = Stopwatch.StartNew();
             int reported = -1;
-            while (tasks.Any(t => !t.IsCompleted) && watch.ElapsedMilliseconds < DxDiagTimeoutMs + 5000)
+            while (tasks.Any(t => !t.IsCompleted))
             {
                 int finished = tasks.Count(t => t.IsCompleted);
                 if (finished != reported) Report("正在进行网络诊断与 DxDiag（" + (reported = finished) + "/" + tasks.Count + "）…");
@@ -409,11 +394,10 @@ namespace RalroNor.Diagnostics
             }
             CommandRun dx = runs[0];
             // dxdiag may exit before its report is written, so the file is awaited within its limit.
-            while (tasks[0].IsCompleted && dx.Error == null && !dx.TimedOut && !File.Exists(dxdiag) && watch.ElapsedMilliseconds < DxDiagTimeoutMs)
+            while (dx.Error == null && !dx.TimedOut && !File.Exists(dxdiag) && watch.ElapsedMilliseconds < DxDiagTimeoutMs)
                 yield return null;
-            for (int i = 0; i < runs.Count; i++)
-                RecordCommand(runs[i], tasks[i].IsCompleted);
-            if (!tasks[0].IsCompleted || dx.Error != null || dx.TimedOut) yield break;
+            runs.ForEach(RecordCommand);
+            if (dx.Error != null || dx.TimedOut) yield break;
             if (File.Exists(dxdiag))
             {
                 long original = new FileInfo(dxdiag).Length;
@@ -428,12 +412,12 @@ namespace RalroNor.Diagnostics
 
         // Saves a command's output and records a failure when it could not run, timed out or
         // exited with a non-zero code.
-        private void RecordCommand(CommandRun run, bool finished)
+        private void RecordCommand(CommandRun run)
         {
             string operation = run.File + " " + run.Arguments, category = run.Category;
-            if (!finished || run.Error != null)
+            if (run.Error != null)
             {
-                Fail(category, operation, finished ? "命令无法运行：" + run.Error : "超过时间限制仍未结束");
+                Fail(category, operation, "命令无法运行：" + run.Error);
                 return;
             }
             string entry = category + "/" + run.File + "-output.txt";
@@ -497,12 +481,6 @@ namespace RalroNor.Diagnostics
             }
         }
 
-        private static string Hash(string text)
-        {
-            using (var sha = SHA256.Create())
-                return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(text ?? ""))).Replace("-", "").ToLowerInvariant();
-        }
-
         private void Searched(string dir)
         {
             string shown = PrivacyRedactor.RedactPath(dir);
@@ -516,7 +494,7 @@ namespace RalroNor.Diagnostics
                 category = category,
                 packagePath = entry,
                 sourcePath = PrivacyRedactor.Redact(source),
-                sourcePathHash = Hash(source),
+                sourcePathHash = MD5Util.GetMD5String(source),
                 originalBytes = original,
                 collectedBytes = collected,
                 lastWriteTimeUtc = lastWriteUtc.ToString("o"),

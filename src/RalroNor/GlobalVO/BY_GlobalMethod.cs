@@ -20,11 +20,6 @@ namespace RalroNor.GlobalVO
             }
 
             GlobalConfig config = JsonUtility.FromJson<GlobalConfig>(asset.text);
-            if (config == null)
-            {
-                Debug.LogError("[BY_GlobalMethod] GlobalConfig 内容为空");
-                return;
-            }
 
             ChannelUntil.bIsSelfSupport = config.bIsSelfSupport;
             ChannelUntil.selfPid = config.selfPid;

@@ -19,10 +19,6 @@ namespace RalroNor.TestSharedYoo
         private const string PartSuffix = ".tmp";
         private static readonly char[] Separators = { '\\', '/' };
 
-        // Set by PrepareOrFallback; a null pool means the line runs on its private cache alone.
-        private static string preparedRoot;
-        private static string preparedPool;
-
         public sealed class BlockedException : Exception
         {
             public BlockedException(string message) : base(message)
@@ -59,7 +55,6 @@ namespace RalroNor.TestSharedYoo
             if (scopeError != null) return true;
             try
             {
-                Directory.CreateDirectory(baseRoot);
                 string sentinel = Path.Combine(baseRoot, InstallDirValidator.SentinelFileName);
                 if (!File.Exists(sentinel))
                 {
@@ -110,7 +105,14 @@ namespace RalroNor.TestSharedYoo
 
         public static string PrepareOrFallback(string root)
         {
-            if (!CanSelectInstallBase) return root;
+            return CanSelectInstallBase ? Prepare(root, out _) : root;
+        }
+
+        // Creates the line root's private cache and the pool; a null pool means the line runs on
+        // its private cache alone.
+        private static string Prepare(string root, out string pool)
+        {
+            pool = null;
             if (!TryGetFullPath(root, out string lineRoot))
                 throw new BlockedException("测试线路安装目录无效：" + root);
             try
@@ -123,20 +125,18 @@ namespace RalroNor.TestSharedYoo
                 throw new BlockedException("无法创建测试线路目录：" + lineRoot + "\n" + exception.Message);
             }
 
-            preparedRoot = lineRoot;
-            preparedPool = null;
             if (!TryGetBaseOfLineRoot(lineRoot, out string baseRoot))
             {
                 Debug.LogWarning($"[TestSharedYoo] pool_unavailable line_root={lineRoot} error_code=no_v2_base effective_mode=private");
                 return lineRoot;
             }
-            string pool = baseRoot + PoolSuffix;
-            if (!TryMakeWritable(pool, out string poolError))
+            string sharedPool = baseRoot + PoolSuffix;
+            if (!TryMakeWritable(sharedPool, out string poolError))
             {
-                Debug.LogWarning($"[TestSharedYoo] pool_unavailable line_root={lineRoot} pool={pool} error={poolError} effective_mode=private");
+                Debug.LogWarning($"[TestSharedYoo] pool_unavailable line_root={lineRoot} pool={sharedPool} error={poolError} effective_mode=private");
                 return lineRoot;
             }
-            preparedPool = pool;
+            pool = sharedPool;
             Debug.Log($"[TestSharedYoo] prepared base={baseRoot} line_root={lineRoot} pool={pool} effective_mode=shared");
             return lineRoot;
         }
@@ -162,32 +162,24 @@ namespace RalroNor.TestSharedYoo
                 yield break;
             }
 
-            BlockedException prepareError = null;
-            string root = Global.GetReourceRoot();
-            if (!TryGetFullPath(root, out string lineRoot) || lineRoot != preparedRoot)
+            string lineRoot, pool;
+            try
             {
-                try
-                {
-                    PrepareOrFallback(root);
-                }
-                catch (BlockedException exception)
-                {
-                    prepareError = exception;
-                }
+                lineRoot = Prepare(Global.GetReourceRoot(), out pool);
             }
-            if (prepareError != null)
+            catch (BlockedException exception)
             {
-                blocked(prepareError);
+                blocked(exception);
                 yield break;
             }
-            if (preparedPool == null)
+            if (pool == null)
             {
-                Debug.Log($"[TestSharedYoo] refresh_skipped line_root={preparedRoot} effective_mode=private");
+                Debug.Log($"[TestSharedYoo] refresh_skipped line_root={lineRoot} effective_mode=private");
                 completed();
                 yield break;
             }
 
-            var job = new SyncJob(GetPrivateCache(preparedRoot), preparedPool);
+            var job = new SyncJob(GetPrivateCache(lineRoot), pool);
             Task task = Task.Run(job.Run);
             while (!task.IsCompleted)
             {
@@ -197,12 +189,12 @@ namespace RalroNor.TestSharedYoo
             if (task.Exception != null)
             {
                 Exception error = task.Exception.GetBaseException();
-                Debug.LogWarning($"[TestSharedYoo] refresh_failed line_root={preparedRoot} pool={preparedPool} error={error.Message} effective_mode=blocked");
+                Debug.LogWarning($"[TestSharedYoo] refresh_failed line_root={lineRoot} pool={pool} error={error.Message} effective_mode=blocked");
                 blocked(new BlockedException("测试共享资源同步失败，请检查磁盘空间和目录权限后重试：\n" + error.Message));
                 yield break;
             }
             progress?.Invoke(job.Done, job.Total);
-            Debug.Log($"[TestSharedYoo] refresh_done line_root={preparedRoot} pool={preparedPool} to_private={job.ToPrivate} to_pool={job.ToPool} effective_mode=shared");
+            Debug.Log($"[TestSharedYoo] refresh_done line_root={lineRoot} pool={pool} to_private={job.ToPrivate} to_pool={job.ToPool} effective_mode=shared");
             completed();
         }
 
@@ -246,9 +238,6 @@ namespace RalroNor.TestSharedYoo
                 for (int line = LauncherTestReleaseLineSettings.MinLine; line <= maxLine; line++)
                 {
                     string suffix = LauncherTestEnvironment.GetInstallSuffix(environment, line);
-                    // The direct channel's root is a formal install, never a test line.
-                    if (string.IsNullOrEmpty(suffix) || suffix.Equals("_direct", StringComparison.OrdinalIgnoreCase))
-                        continue;
                     AddCleanupPath(paths, baseRoot, baseRoot + suffix);
                     AddCleanupPath(paths, baseRoot, baseRoot + suffix + TempSuffix);
                 }
@@ -262,8 +251,6 @@ namespace RalroNor.TestSharedYoo
         // Deletes the plan's folders in turn on a worker thread; stops at the first failure.
         public static IEnumerator ClearTestResources(CleanupPlan plan, Action<string> status, Action<bool, string> completed)
         {
-            preparedRoot = null;
-            preparedPool = null;
             int count = plan.Paths.Count;
             for (int index = 0; index < count; index++)
             {
@@ -289,16 +276,10 @@ namespace RalroNor.TestSharedYoo
 
         private static void AddCleanupPath(List<string> paths, string baseRoot, string path)
         {
-            if (Directory.Exists(path) && !IsProtected(baseRoot, path) &&
+            // A folder holding a base marker is another base and is never deleted.
+            if (Directory.Exists(path) && !IsV2Base(path) &&
                 !paths.Exists(item => item.Equals(path, StringComparison.OrdinalIgnoreCase)))
                 paths.Add(path);
-        }
-
-        // The base itself, a drive root and any folder holding a base marker are never deleted.
-        private static bool IsProtected(string baseRoot, string path)
-        {
-            return !TryGetFullPath(path, out string full) || IsDriveRoot(full) ||
-                full.Equals(baseRoot, StringComparison.OrdinalIgnoreCase) || IsV2Base(full);
         }
 
         private static string GetScopeError(string baseRoot)
@@ -337,7 +318,7 @@ namespace RalroNor.TestSharedYoo
             if (string.IsNullOrEmpty(suffix) || !lineRoot.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
                 return false;
             string candidate = lineRoot.Substring(0, lineRoot.Length - suffix.Length);
-            if (Path.GetFileName(candidate).Length == 0 || !IsV2Base(candidate) || GetScopeError(candidate) != null)
+            if (!IsV2Base(candidate) || GetScopeError(candidate) != null)
                 return false;
             baseRoot = candidate;
             return true;
