@@ -54,9 +54,10 @@ public class MyPlayerPrefs
         try
         {
             RegistryKey k = GetRegistryKey();
-            // A missing value makes ToString throw, which sends the read to the file fallback.
-            ret = k.GetValue(key).ToString();
+            object value = k.GetValue(key);
             k.Close();
+            // A missing value makes ToString throw, which sends the read to the file fallback.
+            ret = value.ToString();
         }
         catch (Exception)
         {
@@ -210,9 +211,9 @@ public class MyPlayerPrefs
                     {
                         // A matching line that does not parse as an int is skipped and the search
                         // goes on.
-                        if (int.TryParse(s[1], out ret))
+                        if (int.TryParse(s[1], out int value))
                         {
-                            return ret;
+                            return value;
                         }
                     }
                 }

@@ -54,17 +54,18 @@ namespace RalroNor
         private void OnClick(GameObject go)
         {
             base.gameObject.SetActive(false);
-            if (alertCallBack != null)
+            var callBack = alertCallBack;
+            this.alertCallBack = null;
+            if (callBack != null)
             {
                 if (go == btn)
                 {
-                    alertCallBack(YES);
+                    callBack(YES);
                 }
                 else
                 {
-                    alertCallBack(NO);
+                    callBack(NO);
                 }
-                this.alertCallBack = null;
             }
         }
     }

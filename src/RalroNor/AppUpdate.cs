@@ -372,8 +372,17 @@ namespace RalroNor
             {
                 return va.CompareTo(vb);
             }
-            if (a.Length != b.Length) return a.Length.CompareTo(b.Length);
-            return string.CompareOrdinal(a.Trim(), b.Trim());
+            // Dotted versions compare segment by segment, numerically where both segments are
+            // numbers, so "1.2.10" is older than "1.3.0"; a missing segment counts as "0".
+            string[] pa = a.Trim().Split('.'), pb = b.Trim().Split('.');
+            for (int i = 0; i < pa.Length || i < pb.Length; i++)
+            {
+                string sa = i < pa.Length ? pa[i] : "0", sb = i < pb.Length ? pb[i] : "0";
+                int cmp = long.TryParse(sa, out va) && long.TryParse(sb, out vb) ? va.CompareTo(vb)
+                    : sa.Length != sb.Length ? sa.Length.CompareTo(sb.Length) : string.CompareOrdinal(sa, sb);
+                if (cmp != 0) return cmp;
+            }
+            return 0;
         }
     }
 }

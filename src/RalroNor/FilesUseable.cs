@@ -204,6 +204,10 @@ namespace RalroNor
                 LauncherCrashSight.FinalFailure("ResourceServer", e.Message);
                 remoteRootPath = Global.GetRemoteUpdateURL() + "/";
             }
+            finally
+            {
+                www.Dispose();
+            }
         }
         IEnumerator CheckConfigFile()
         {

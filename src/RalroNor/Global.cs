@@ -257,7 +257,7 @@ namespace RalroNor
             public int selfPid;
             public int iIsPhoneLogin;
             public int iIsNewLogin;
-            internal int iIsShowPhone;
+            public int iIsShowPhone;
             public int iIsWeiXinLogin;
 
             public bool isDontUseLaunchLogin;
@@ -748,9 +748,9 @@ namespace RalroNor
                         //所有分区盘都没有安装过
                         foreach (var drive in reserveList)
                         {
-                            // For a first install the first drive with enough free space wins;
+                            // For a first install the first ready drive with enough free space wins;
                             // with none, the system disk (or the first drive) is used anyway.
-                            if (InstallDirValidator.HasFirstInstallSpace(drive.AvailableFreeSpace))
+                            if (drive.IsReady && InstallDirValidator.HasFirstInstallSpace(drive.AvailableFreeSpace))
                             {
                                 resourceRoot = drive.Name + endString;
                                 break;

@@ -117,10 +117,11 @@ namespace RalroNor
         {
             LauncherTestEnvironmentFamily legacyFamily;
             // Legacy numbers are checked first. A registered legacy environment therefore always
-            // maps to its old number, never to an encoded channel.
+            // maps to its old number, never to an encoded channel; its line must be valid for it.
             if (TryGetLegacySelection(channel, out legacyFamily, out line))
             {
-                return LauncherTestReleaseLineSettings.TryGetEnvironment(GetLegacyEnvironmentId(legacyFamily), out environment);
+                return LauncherTestReleaseLineSettings.TryGetEnvironment(GetLegacyEnvironmentId(legacyFamily), out environment)
+                    && LauncherTestReleaseLineSettings.IsValidLine(environment, line);
             }
 
             if ((channel & EncodedChannelFlag) != 0)

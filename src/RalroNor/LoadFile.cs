@@ -82,6 +82,7 @@ namespace RalroNor
             for (int attempt = 1; attempt <= 5; attempt++)
             {
                 string failure = null;
+                lastDownloadBytes = 0;
                 using (UnityWebRequest webRequest = UnityWebRequest.Get(url))
                 {
                     try

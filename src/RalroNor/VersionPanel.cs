@@ -59,19 +59,20 @@ namespace RalroNor
         private void OnClick(GameObject go)
         {
             gameObject.SetActive(false);
-            if (alertCallBack != null)
+            // Cleared before use so that a ShowPanel from inside the callback neither fires it a
+            // second time nor loses the new prompt's callback.
+            var callBack = alertCallBack;
+            alertCallBack = null;
+            if (callBack != null)
             {
                 if (go == btn)
                 {
-                    alertCallBack(VersionPanel.YES);
+                    callBack(VersionPanel.YES);
                 }
                 else
                 {
-                    alertCallBack(VersionPanel.NO);
+                    callBack(VersionPanel.NO);
                 }
-                // Cleared after use so that a later ShowPanel does not fire this callback a second
-                // time.
-                alertCallBack = null;
             }
 
         }

@@ -316,6 +316,15 @@ namespace Tests.Jobs
                 string[] args = File.ReadAllLines(Path.Combine(install, "launch_args.txt"));
                 Assert.Equal("-10000-202501010000", args[0]);
                 Assert.Matches(@"^NEWINSTALLER-LaunchToClient==[A-Za-z0-9+/]{40,}={0,2}$", args[1]);
+                // The game's side of the payload: AES-CBC under the launcher's key, the IV first.
+                using (var aes = System.Security.Cryptography.Aes.Create())
+                {
+                    byte[] key = Bytes(RalroNor.Global.AESKey), sent = Convert.FromBase64String(args[1].Substring(args[1].IndexOf("==") + 2));
+                    Array.Resize(ref key, key.Length <= 16 ? 16 : key.Length <= 24 ? 24 : 32);
+                    (aes.Key, aes.IV) = (key, sent.Take(16).ToArray());
+                    string json = Encoding.UTF8.GetString(aes.CreateDecryptor().TransformFinalBlock(sent, 16, sent.Length - 16));
+                    Assert.Contains("\"iIsShowPhone\":1,", json);
+                }
                 Assert.Matches(@"LastGoodInstallPath""\s*type=""string"">" + Regex.Escape(install.Replace('/', '\\')) + "<", s.RegistryText);
                 Assert.Contains("\"success\": true", s.ReadPersistent("boot_history.json"));
                 Assert.DoesNotContain("AlertPanel", s.Show());

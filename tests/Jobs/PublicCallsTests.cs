@@ -76,14 +76,16 @@ namespace Tests.Jobs
             Assert.Equal(0f, btn.transform.localPosition.x);
             Assert.True(Host.Click(btn));
             Assert.False(panel.activeSelf);
-            show("第三", Answer("3"), true);
+            // An answer that opens the next prompt: that prompt's answer still arrives.
+            show("第三", type => { answers.Add("3=" + type); show("第四", Answer("4"), false); }, true);
             Assert.True(Host.Click(close));
+            Assert.True(Host.Click(btn));
             Assert.False(Host.Click(btn));
-            Assert.Equal(new[] { "1=0", "2=1", "3=0" }, answers);
+            Assert.Equal(new[] { "1=0", "2=1", "3=0", "4=1" }, answers);
 
             Host.Reset();
-            show("无面板", Answer("4"), true);
-            Assert.Equal("4=0", answers[3]);
+            show("无面板", Answer("5"), true);
+            Assert.Equal("5=0", answers[4]);
         }
 
         // Job 24: a clip under Resources/Audio plays in a loop; an unknown name keeps it.

@@ -50,6 +50,7 @@ namespace Tests.Rules
         [InlineData("100", "{'minVersion':'200','version':'150','updateMode':1}", false, false, "150")]
         [InlineData("100", "{'version':'300','updateMode':2}", true, true, "300")]
         [InlineData("300", "{'version':'100','updateMode':2}", false, false, "100")]
+        [InlineData("1.2.10", "{'version':'1.3.0','updateMode':2}", true, true, "1.3.0")]
         public void VersionAnswerDecidesTheUpdate(string local, string answer, bool update, bool force, string version)
         {
             CheckAgainst(local, "200 OK", answer);
@@ -99,7 +100,7 @@ namespace Tests.Rules
         public void ManifestIsCheckedInOrder(string key, string value, string code)
         {
             var manifest = JObject.Parse("{'schemaVersion':1,'channel':'10000','version':'202401010000',"
-                + "'packageFile':'Lydr3dInstaller_Update_10000.exe202401010000','size':10,'sha256':'" + Sha + "'}");
+                + "'packageFile':'Lydr3dInstaller_Update_10000_202401010000.exe','size':10,'sha256':'" + Sha + "'}");
             if (key != "*")
             {
                 manifest[key] = JToken.Parse(value);
