@@ -360,7 +360,9 @@ namespace RalroNor
 
         static void InitRemoteUpdateURL()
         {
-            if (!string.IsNullOrEmpty(remoteUpdateURL)) return;
+            // The cached URL holds the resource folder, so it is built again when that folder changes.
+            if (!string.IsNullOrEmpty(remoteUpdateURL) && remoteUpdateURLResFile == resDownloadFile) return;
+            remoteUpdateURLResFile = resDownloadFile;
 
             if (TryGetCurrentTestEnvironment(out LauncherTestInterfaceEnvironment environment,
                 out int resourceLine))
@@ -396,6 +398,7 @@ namespace RalroNor
 
 
         static string remoteUpdateURL;
+        static string remoteUpdateURLResFile;
         public static string GetRemoteUpdateURL()
         {
             InitRemoteUpdateURL();

@@ -421,6 +421,16 @@ namespace Tests.Jobs
                         Assert.Equal(summary[4], id);
                     }
                 }
+
+                // The install after it takes the resource folder the server names, here B.
+                s.StandardServer(Core, update: PlayerSession.FormalUpdate + "B");
+                s.WriteData(PlayerSession.FormalInterface + "/data/getResDownloadServer.do", "B");
+                s.Send("click " + Alert + "btn");
+                s.Send("click btn_custom_install");
+                s.Send("click btn_browse");
+                s.Send(s.Folder("install"));
+                s.Send("click btn_install_now");
+                s.Expect("^load remote catalog file path ->https://update.fishgame.example/updateB/catalog.dat", 30);
             }
         }
 

@@ -51,7 +51,7 @@ namespace Tests.Jobs
             {
                 sha256 = BitConverter.ToString(hash.ComputeHash(package)).Replace("-", "");
             }
-            string packageFile = "Lydr3dInstaller_Update_10000_" + version + ".exe";
+            string packageFile = "Lydr3dInstaller_Update_10000.exe" + version;
             s.WriteData(SelfUpdateRoot + "launcher_update_10000.json", JsonConvert.SerializeObject(new
             {
                 schemaVersion = 1, channel = "10000", version, packageFile, size = package.Length, sha256,

@@ -100,7 +100,7 @@ namespace Tests.Rules
         public void ManifestIsCheckedInOrder(string key, string value, string code)
         {
             var manifest = JObject.Parse("{'schemaVersion':1,'channel':'10000','version':'202401010000',"
-                + "'packageFile':'Lydr3dInstaller_Update_10000_202401010000.exe','size':10,'sha256':'" + Sha + "'}");
+                + "'packageFile':'Lydr3dInstaller_Update_10000.exe202401010000','size':10,'sha256':'" + Sha + "'}");
             if (key != "*")
             {
                 manifest[key] = JToken.Parse(value);

@@ -23,7 +23,7 @@ namespace RalroNor.TestLauncherUpdate
         private const string SourceId = "fixed_extraspare_https";
         private const string DownloadRoot = "https://updatetest.example/extraspare/download";
         private const string ManifestFileName = "launcher_update_10000.json";
-        private const string PackagePrefix = "Lydr3dInstaller_Update_10000_";
+        private const string PackagePrefix = "Lydr3dInstaller_Update_10000.exe";
         private const string LocalInstallerFileName = "Lydr3dInstaller_Update_10000.exe";
         private const int MaxRetryCount = 5;
         private const int RequestTimeoutSeconds = 20;
@@ -269,10 +269,10 @@ namespace RalroNor.TestLauncherUpdate
                     return false;
                 }
 
-                // The package name is derived from PackagePrefix followed by the version and
-                // ".exe". For version 202401010000 it must equal PackagePrefix + "202401010000.exe"
-                // exactly, compared ordinally.
-                string expectedPackage = PackagePrefix + parsed.version + ".exe";
+                // The package name is derived from PackagePrefix followed by the version. For
+                // version 202401010000 it must equal PackagePrefix + "202401010000" exactly,
+                // compared ordinally.
+                string expectedPackage = PackagePrefix + parsed.version;
                 if (!string.Equals(parsed.packageFile, expectedPackage, StringComparison.Ordinal))
                 {
                     errorCode = "manifest_package_name_invalid";
