@@ -43,8 +43,8 @@ public class DiskSpaceHelper
 
         // The shortfall is rounded up to 0.01 GB; for example, 1.234 GB missing is shown as 1.24
         // GB.
-        var requiredGb = decimal.Ceiling((requiredBytes - available) * 100m / 1024m / 1024m / 1024m) / 100m;
-        return $"{operation}空间不足。{root} 需要 {requiredBytes / 1024m / 1024m / 1024m:F2} GB，当前可用 {available / 1024m / 1024m / 1024m:F2} GB，请再释放 {requiredGb:F2} GB 后重启启动器。";
+        var shortfallGb = decimal.Ceiling((requiredBytes - available) * 100m / 1024m / 1024m / 1024m) / 100m;
+        return $"{operation}空间不足。{root} 需要 {requiredBytes / 1024m / 1024m / 1024m:F2} GB，当前可用 {available / 1024m / 1024m / 1024m:F2} GB，请再释放 {shortfallGb:F2} GB 后重启启动器。";
     }
 
     /// <summary>

@@ -107,7 +107,7 @@ public static class InstallDirValidator
 
         // Only fixed drives count, so removable or network drives are rejected as not found; the
         // root must match the drive name, for example "D:\".
-        var curDrive = DriveInfo.GetDrives().FirstOrDefault(D => D.DriveType == DriveType.Fixed && string.Equals(D.Name,installDirRootDrive, StringComparison.OrdinalIgnoreCase));
+        var curDrive = DriveInfo.GetDrives().FirstOrDefault(drive => drive.DriveType == DriveType.Fixed && string.Equals(drive.Name,installDirRootDrive, StringComparison.OrdinalIgnoreCase));
         if (curDrive is null)
         {
             reason = "未找到对应的磁盘: " + installDirRootDrive + "，请重新选择安装路径";

@@ -220,9 +220,9 @@ public class PreDownloadManger : MonoSingleton<PreDownloadManger>
         // stack; otherwise both runs would drive the shared stack.
         if (downloadRunning || stopping || downloadStack.Count > 0) return;
         downloadRunning = true;
-        StartCoroutine(RunDownload(DownladFile(), true));
+        StartCoroutine(RunDownload(DownloadAllModules(), true));
     }
-    private IEnumerator DownladFile()
+    private IEnumerator DownloadAllModules()
     {
         bool succeeded = true;
         if (!IsSilentDownLoadZip)
@@ -288,12 +288,12 @@ public class PreDownloadManger : MonoSingleton<PreDownloadManger>
             if (quitWhenFinished && IsSilentDownLoadZip && !stopping) Application.Quit();
         }
     }
-    private IEnumerator DownloadFile(string modeName)
+    private IEnumerator DownloadFile(string moduleName)
     {
-        string remotePath = Global.GetRemoteDownloadURL() + downloadUrl + modeName + "_" + version +".zip";
-        string filePath = fileSaveZipPath + modeName + "_" + version;
+        string remotePath = Global.GetRemoteDownloadURL() + downloadUrl + moduleName + "_" + version +".zip";
+        string filePath = fileSaveZipPath + moduleName + "_" + version;
         isComplete = false;
-        yield return GetPackageSize(modeName);
+        yield return GetPackageSize(moduleName);
         if (stopping) yield break;
 
         // No valid size from HEAD means the module is skipped. isComplete stays false, so the run
@@ -319,7 +319,7 @@ public class PreDownloadManger : MonoSingleton<PreDownloadManger>
                     Directory.CreateDirectory(Path.GetDirectoryName(filePath));
                     writer = new PackageWriter(tmpRequest, filePath, totalSize, buffer);
                 }
-                catch (Exception e) { LauncherCrashSight.FinalFailure("PredownloadSave", modeName + "_" + version + ": " + e.Message); yield break; }
+                catch (Exception e) { LauncherCrashSight.FinalFailure("PredownloadSave", moduleName + "_" + version + ": " + e.Message); yield break; }
                 try { tmpRequest.downloadHandler = writer; } catch { writer.Dispose(); throw; }
                 long offset = writer.Offset;
                 // A partial file that already has the full size needs no request.
@@ -329,7 +329,7 @@ public class PreDownloadManger : MonoSingleton<PreDownloadManger>
                     yield break;
                 }
                 if (offset > 0) tmpRequest.SetRequestHeader("Range", $"bytes={offset}-");
-                UnityEngine.Debug.Log($"预下载 {modeName} 尝试 {attempt}/{MaxAttempts}，起点 {offset}/{totalSize}");
+                UnityEngine.Debug.Log($"预下载 {moduleName} 尝试 {attempt}/{MaxAttempts}，起点 {offset}/{totalSize}");
                 var operation = tmpRequest.SendWebRequest();
                 ulong lastBytes = 0; float lastProgress = Time.realtimeSinceStartup;
                 while (!operation.isDone)
@@ -346,10 +346,10 @@ public class PreDownloadManger : MonoSingleton<PreDownloadManger>
                 if (isComplete)
                 {
                     if (!IsSilentDownLoadZip) progressFun?.Invoke(1f, "预下载压缩包");
-                    UnityEngine.Debug.Log($"{modeName}下载完成，共 {totalSize} 字节");
+                    UnityEngine.Debug.Log($"{moduleName}下载完成，共 {totalSize} 字节");
                     yield break;
                 }
-                string reason = $"{modeName}_{version} attempt={attempt} HTTP {tmpRequest.responseCode}, saved={writer.SavedLength}/{totalSize}: {writer.Error ?? tmpRequest.error ?? "incomplete response"}";
+                string reason = $"{moduleName}_{version} attempt={attempt} HTTP {tmpRequest.responseCode}, saved={writer.SavedLength}/{totalSize}: {writer.Error ?? tmpRequest.error ?? "incomplete response"}";
                 if (attempt == MaxAttempts) LauncherCrashSight.FinalFailure("Predownload", reason);
                 else UnityEngine.Debug.LogWarning(reason);
             }
@@ -541,10 +541,10 @@ public class PreDownloadManger : MonoSingleton<PreDownloadManger>
         // A size of 0 never counts as complete, even for an empty file.
         return totalSize > 0 && file.Exists && file.Length == totalSize;
     }
-    private IEnumerator GetPackageSize(string modeName)
+    private IEnumerator GetPackageSize(string moduleName)
     {
         totalSize = 0;
-        string remotePath = Global.GetRemoteDownloadURL() + downloadUrl + modeName + "_" + version + ".zip";
+        string remotePath = Global.GetRemoteDownloadURL() + downloadUrl + moduleName + "_" + version + ".zip";
         for (int attempt = 1; attempt <= MaxAttempts && !stopping; attempt++)
         {
             UnityWebRequest tmpRequest = UnityWebRequest.Head(remotePath);
@@ -560,7 +560,7 @@ public class PreDownloadManger : MonoSingleton<PreDownloadManger>
                 if (tmpRequest.result == UnityWebRequest.Result.Success &&
                     long.TryParse(tmpRequest.GetResponseHeader("Content-Length"), out length) && length > 0L)
                 { totalSize = length; yield break; }
-                string reason = $"{modeName}_{version} attempt={attempt} HTTP {tmpRequest.responseCode}: {tmpRequest.error ?? "invalid Content-Length"}";
+                string reason = $"{moduleName}_{version} attempt={attempt} HTTP {tmpRequest.responseCode}: {tmpRequest.error ?? "invalid Content-Length"}";
                 if (attempt == MaxAttempts) LauncherCrashSight.FinalFailure("PredownloadHead", reason);
                 else UnityEngine.Debug.LogWarning(reason);
             }

@@ -127,8 +127,8 @@ namespace RalroNor
 
                 int waitType = 0; //等待的类型   0-等待操作 1-确认 2-取消
                 
-                string str = MathUtil.ByteToString((ulong)totalLength);
-                AlertPanel.Show($"检测到安装器有{str}内容更新，下载完成后将会自动安装更新且重启程序!", (int type) =>
+                string sizeText = MathUtil.ByteToString((ulong)totalLength);
+                AlertPanel.Show($"检测到安装器有{sizeText}内容更新，下载完成后将会自动安装更新且重启程序!", (int type) =>
                 {
                     if (type == AlertPanel.YES)
                     {
@@ -185,10 +185,10 @@ namespace RalroNor
             string url = $"{Global.GetLauncherSelfUpdateInterfaceURL()}/version/getControlLaunchVersion.do?pid={Uri.EscapeDataString(agentId)}&sign={Uri.EscapeDataString(sign)}";
 
             Debug.Log($"请求接口版本控制信息：{url}");
-            const int REQUEST_TIME = 5; //请求次数
-            int nowTime = 0; //当前请求次数
+            const int MAX_REQUEST_COUNT = 5; //请求次数
+            int requestCount = 0; //当前请求次数
             s_CheckRemoteConfigSuccess = false;
-            while (nowTime < REQUEST_TIME && !s_CheckRemoteConfigSuccess)
+            while (requestCount < MAX_REQUEST_COUNT && !s_CheckRemoteConfigSuccess)
             {
                 using (WWW www = new WWW(url))
                 {
@@ -209,8 +209,8 @@ namespace RalroNor
                             moduleNameArray.Clear();
                             if (!string.IsNullOrEmpty(responseInfo.moduleList))
                             {
-                                string[] siteArray = responseInfo.moduleList.Split('|');
-                                foreach (var item in siteArray)
+                                string[] parts = responseInfo.moduleList.Split('|');
+                                foreach (var item in parts)
                                 {
                                     if (!string.IsNullOrEmpty(item))
                                     {
@@ -223,8 +223,8 @@ namespace RalroNor
                             listNewRoomResLabel.Clear();
                             if (!string.IsNullOrEmpty(responseInfo.strLabelResNewRoom))
                             {
-                                string[] siteArray = responseInfo.strLabelResNewRoom.Split('|');
-                                foreach (var item in siteArray)
+                                string[] parts = responseInfo.strLabelResNewRoom.Split('|');
+                                foreach (var item in parts)
                                 {
                                     if (!string.IsNullOrEmpty(item))
                                     {
@@ -235,8 +235,8 @@ namespace RalroNor
                             listNewRoomBundleLabel.Clear();
                             if (!string.IsNullOrEmpty(responseInfo.strLabelBundleNewRoom))
                             {
-                                string[] siteArray = responseInfo.strLabelBundleNewRoom.Split('|');
-                                foreach (var item in siteArray)
+                                string[] parts = responseInfo.strLabelBundleNewRoom.Split('|');
+                                foreach (var item in parts)
                                 {
                                     if (!string.IsNullOrEmpty(item))
                                     {
@@ -249,8 +249,8 @@ namespace RalroNor
                             listOtherResLabel.Clear();
                             if (!string.IsNullOrEmpty(responseInfo.strLabelResOther))
                             {
-                                string[] siteArray = responseInfo.strLabelResOther.Split('|');
-                                foreach (var item in siteArray)
+                                string[] parts = responseInfo.strLabelResOther.Split('|');
+                                foreach (var item in parts)
                                 {
                                     if (!string.IsNullOrEmpty(item))
                                     {
@@ -261,8 +261,8 @@ namespace RalroNor
                             listOtherBundleLabel.Clear();
                             if (!string.IsNullOrEmpty(responseInfo.strLabelBundleOther))
                             {
-                                string[] siteArray = responseInfo.strLabelBundleOther.Split('|');
-                                foreach (var item in siteArray)
+                                string[] parts = responseInfo.strLabelBundleOther.Split('|');
+                                foreach (var item in parts)
                                 {
                                     if (!string.IsNullOrEmpty(item))
                                     {
@@ -298,8 +298,8 @@ namespace RalroNor
                             {
                                 // 下载链接会跟随 responseInfo.version 拼接，不能把最低版本盲目写进更新地址。
                                 bool localBelowAdvertisedVersion = CompareLaunchVersion(localVersion, remoteVersion) < 0;
-                                bool advertisedBelowOrEqualMinimum = CompareLaunchVersion(remoteVersion, minVersion) >= 0;
-                                if (localBelowAdvertisedVersion && advertisedBelowOrEqualMinimum)
+                                bool advertisedAtOrAboveMinimum = CompareLaunchVersion(remoteVersion, minVersion) >= 0;
+                                if (localBelowAdvertisedVersion && advertisedAtOrAboveMinimum)
                                 {
                                     hasNewAppVersion = true;
                                     isForceUpdate = true;
@@ -344,14 +344,14 @@ namespace RalroNor
                         }
                         catch (Exception e)
                         {
-                            Debug.LogError($"解析异常: {e.Message}, 重试次数 {nowTime + 1}/{REQUEST_TIME}");
-                            nowTime++;
+                            Debug.LogError($"解析异常: {e.Message}, 重试次数 {requestCount + 1}/{MAX_REQUEST_COUNT}");
+                            requestCount++;
                         }
                     }
                     else
                     {
-                        Debug.LogError($"请求失败: {www.error}, 重试次数 {nowTime + 1}/{REQUEST_TIME}");
-                        nowTime++;
+                        Debug.LogError($"请求失败: {www.error}, 重试次数 {requestCount + 1}/{MAX_REQUEST_COUNT}");
+                        requestCount++;
                     }
                 }
             }

@@ -140,17 +140,17 @@ namespace RalroNor {
 				}
 			}
 
-			var rootOldLayer = panel.depth;
-			if (rootOldLayer < topGapDepth)
+			var rootOldDepth = panel.depth;
+			if (rootOldDepth < topGapDepth)
 			{
-				rootOldLayer = depath;
+				rootOldDepth = depath;
 			}
 
 			UIPanel panelTmp;
 			foreach (var temp in panels)
 			{
 				panelTmp = temp;
-				ChangeDepthAndSortOrder(panelTmp, depath++, childPanelCount, rootOldLayer);
+				ChangeDepthAndSortOrder(panelTmp, depath++, childPanelCount, rootOldDepth);
 			}
 		}
 

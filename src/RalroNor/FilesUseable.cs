@@ -17,12 +17,12 @@ public class WillLoadRemoteFileInfo
     public string md5;
     public ulong size;
 
-    public WillLoadRemoteFileInfo(string l, string r, string m, ulong s)
+    public WillLoadRemoteFileInfo(string localFile, string remoteFile, string md5, ulong size)
     {
-        localFile = l;
-        remoteFile = r;
-        md5 = m;
-        size = s;
+        this.localFile = localFile;
+        this.remoteFile = remoteFile;
+        this.md5 = md5;
+        this.size = size;
     }
 }
 
@@ -212,23 +212,23 @@ namespace RalroNor
         IEnumerator CheckConfigFile()
         {
             string url = remoteRootPath + remoteCatalogFileName;
-            string filesDatPath = url + "?" + Global.GetTotalSeconds().ToString();
+            string catalogPath = url + "?" + Global.GetTotalSeconds().ToString();
             bool isError = false;
             string catalogFailure = "empty catalog";
-            Debug.Log("load remote catalog file path ->" + filesDatPath);
+            Debug.Log("load remote catalog file path ->" + catalogPath);
 
             for (int i = 0; i < retryCount; i++)
             {
                 if (Global.isQuitApp)
                     yield break;
 
-                using (var request = UnityWebRequest.Get(filesDatPath))
+                using (var request = UnityWebRequest.Get(catalogPath))
                 {
                     request.timeout = Mathf.CeilToInt(downloadIdleTimeout);
                     yield return request.SendWebRequest();
                     if (!request.isDone || !string.IsNullOrEmpty(request.error))
                     {
-                        Debug.Log("重试(" + i + ")->" + filesDatPath);
+                        Debug.Log("重试(" + i + ")->" + catalogPath);
                         if (i == retryCount - 1)
                         {
                             isError = true;
@@ -264,10 +264,10 @@ namespace RalroNor
             if (isError)
             {
                 Debug.Log("catalog file load error -> read local catalog file content-----");
-                filesDatPath = localRootPath + remoteCatalogFileName;
-                if (File.Exists(filesDatPath))
+                catalogPath = localRootPath + remoteCatalogFileName;
+                if (File.Exists(catalogPath))
                 {
-                    remoteText = System.IO.File.ReadAllText(filesDatPath);
+                    remoteText = System.IO.File.ReadAllText(catalogPath);
                     Debug.Log("read local catalog file content successed---------");
                 }
             }
@@ -287,12 +287,12 @@ namespace RalroNor
             var len = lines.Length;
 
             var cacheKeyName = "TodayCache_Num";
-            var cacheNum = MyPlayerPrefs.GetInt(cacheKeyName, 0);
+            var lastCheckDay = MyPlayerPrefs.GetInt(cacheKeyName, 0);
             var dateTime = DateTime.UtcNow;
             var totalDays = (int)(dateTime - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalDays;
             Debug.Log("totalDays->" + totalDays);
 
-            var speed = cacheNum == totalDays ? 3 : 1;
+            var speed = lastCheckDay == totalDays ? 3 : 1;
 
             if (hasFilesUpdate)
             {

@@ -424,13 +424,13 @@ namespace RalroNor
             // IndexOf finds the first ".exe" in the raw command line; the 5 characters skipped are
             // ".exe" plus the one after it, e.g. a closing quote. Math.Min keeps Substring in
             // range when ".exe" ends the line.
-            int lastExeIndex = commandLine.IndexOf(".exe");
+            int exeIndex = commandLine.IndexOf(".exe");
 
             // Only a match after position 0 counts; a line that starts with ".exe" or has none is
             // returned as is.
-            if (lastExeIndex > 0)
+            if (exeIndex > 0)
             {
-                return commandLine.Substring(Math.Min(lastExeIndex + 5, commandLine.Length))
+                return commandLine.Substring(Math.Min(exeIndex + 5, commandLine.Length))
                     .Replace("-popupWindow", "")
                     .TrimStart(' ');
             }
@@ -682,7 +682,7 @@ namespace RalroNor
             {
                 // Install folder is "waby" plus the line suffix, e.g. "waby_direct" on the direct
                 // channel.
-                var endString = "waby" + GetCurrentInstallSuffix();
+                var installFolderName = "waby" + GetCurrentInstallSuffix();
 
                 List<string> paths = new List<string>();
                 // Existing installs are looked for on D: to I: first and C: last, so the system
@@ -698,11 +698,11 @@ namespace RalroNor
                 string installSpaceError;
                 foreach (var path in paths)
                 {
-                    if (Directory.Exists(path + endString) &&
-                        InstallDirValidator.CheckFirstInstallSpace(path + endString, out installSpaceError))
+                    if (Directory.Exists(path + installFolderName) &&
+                        InstallDirValidator.CheckFirstInstallSpace(path + installFolderName, out installSpaceError))
                     {
                         IsFirstInstallGame = false;
-                        resourceRoot = path + endString;
+                        resourceRoot = path + installFolderName;
                         break;
                     }
                 }
@@ -734,13 +734,13 @@ namespace RalroNor
 
                     foreach (var drive in reserveList)
                     {
-                        if (Directory.Exists(drive.Name + endString))
+                        if (Directory.Exists(drive.Name + installFolderName))
                         {
-                            if (InstallDirValidator.CheckFirstInstallSpace(drive.Name + endString,
+                            if (InstallDirValidator.CheckFirstInstallSpace(drive.Name + installFolderName,
                                 out installSpaceError))
                             {
                                 IsFirstInstallGame = false;
-                                resourceRoot = drive.Name + endString;
+                                resourceRoot = drive.Name + installFolderName;
                                 break;
                             }
                         }
@@ -755,14 +755,14 @@ namespace RalroNor
                             // with none, the system disk (or the first drive) is used anyway.
                             if (drive.IsReady && InstallDirValidator.HasFirstInstallSpace(drive.AvailableFreeSpace))
                             {
-                                resourceRoot = drive.Name + endString;
+                                resourceRoot = drive.Name + installFolderName;
                                 break;
                             }
                         }
 
                         if (string.IsNullOrEmpty(resourceRoot))
                         {
-                            resourceRoot = (systemDisk ?? reserveList[0]).Name + endString;
+                            resourceRoot = (systemDisk ?? reserveList[0]).Name + installFolderName;
                         }
 
                         // Only the drive letter and colon are stored, e.g. "D:" from "D:\waby".

@@ -105,7 +105,7 @@ namespace RalroNor
 
         int progressBgWidth;
         int progressBgWidthHalf;
-        Vector3 progressListPos;
+        Vector3 progressLightPos;
         int playIndex = 0;
         float startLoadTime;
 
@@ -489,7 +489,7 @@ namespace RalroNor
 
             //2. -------------【启动页界面数据绑定】--------------
             //2.1先初始化
-            s_UserTryFixedOperation = 0;
+            s_UserRepairCount = 0;
             var time = DateTime.Now;
             string formatted = time.ToString("yyyy-MM-dd HH:mm:ss.fff");
             Debug.Log($"[LaunchInfo] Model={SystemInfo.deviceModel}, Name={SystemInfo.deviceName}, OS={SystemInfo.operatingSystem}, Pid={Global.agentId}, Version={Global.LaunchVersion}, Time={formatted}");
@@ -509,7 +509,7 @@ namespace RalroNor
             UIEventListener.Get(m_MinimizeBtn).onClick = (GameObject go) =>
             {
                 Debug.Log("user minimize");
-                if (WindowsFolderPicker.TryMinimizeWindow())
+                if (LauncherWindow.TryMinimizeWindow())
                 {
                     return;
                 }
@@ -582,8 +582,8 @@ namespace RalroNor
             _enterRepairMode = BootFailTracker.BeginBootAndShouldEnterRepair(
                 System.TimeSpan.FromMinutes(failTimeMinutes),
                 failCounts,
-                out int failsIn30);
-            Debug.Log($"[BootFail] fails(last 5 min)={failsIn30}, enterRepair={_enterRepairMode}");
+                out int recentFailCount);
+            Debug.Log($"[BootFail] fails(last 5 min)={recentFailCount}, enterRepair={_enterRepairMode}");
             if (_enterRepairMode)
             {
                 Debug.Log($"用户在{failTimeMinutes}分钟内，连续失败{failCounts}次，Launcher尝试自我修复");
@@ -912,15 +912,15 @@ namespace RalroNor
 
                 Debug.Log($"自定义安装路径: {folderPath}");
 
-                var m_InstallationLocationLabel = m_InstallationLocation.GetComponent<UILabel>();
-                m_InstallationLocationLabel.text = folderPath; //安装路径
+                var installLocationLabel = m_InstallationLocation.GetComponent<UILabel>();
+                installLocationLabel.text = folderPath; //安装路径
 
                 // 获取磁盘剩余空间
                 double freeSpaceGB = DiskSpaceHelper.GetAvailableFreeSpaceGB(folderPath);
                 Debug.Log($"安装目录所在盘的剩余可用空间: {freeSpaceGB:F2} GB");
 
-                var m_DiskFreeSpaceLabelLabel = m_DiskFreeSpaceLabel.GetComponent<UILabel>();
-                m_DiskFreeSpaceLabelLabel.text = $"{freeSpaceGB:F2} GB"; //磁盘剩余空间
+                var diskFreeSpaceLabel = m_DiskFreeSpaceLabel.GetComponent<UILabel>();
+                diskFreeSpaceLabel.text = $"{freeSpaceGB:F2} GB"; //磁盘剩余空间
 
                 Global.SetReourceRoot(folderPath);
                 RefreshTestInstallDirectoryPanel();
@@ -1107,7 +1107,7 @@ namespace RalroNor
             // = 300.
             progressBgWidthHalf = progressBgWidth >> 1;
             progressBarLight.SetActive(false);
-            progressListPos = progressBarLight.transform.localPosition;
+            progressLightPos = progressBarLight.transform.localPosition;
             // The panel is switched on and immediately off, matching the same compatibility step
             // done in Awake.
             alertPanel.SetActive(true); // 防止&兼容没有AlterPanel功能的更新成功apk没启动到游戏
@@ -1135,18 +1135,18 @@ namespace RalroNor
 
         void BuildChannelSelectionOptions()
         {
-            Transform templateOverseas = objSelect.transform.Find("4");
-            Transform templateClient = objSelect.transform.Find("0");
-            Transform templateDirect = objSelect.transform.Find("3");
+            Transform optionTemplate = objSelect.transform.Find("4");
+            Transform formalChannelNode = objSelect.transform.Find("0");
+            Transform directChannelNode = objSelect.transform.Find("3");
 
-            if (templateOverseas == null || templateClient == null || templateDirect == null)
+            if (optionTemplate == null || formalChannelNode == null || directChannelNode == null)
             {
                 Debug.LogError("线路选择模板不完整，要求 node_select 下存在 0、3、4 节点");
                 return;
             }
             // Node "4" is used only as a template for cloning. It is renamed and hidden by the
             // loop below.
-            GameObject templateObject = templateOverseas.gameObject;
+            GameObject templateObject = optionTemplate.gameObject;
 
             listObjBtnSelect.Clear();
             testEnvironmentToggles.Clear();
@@ -1193,16 +1193,16 @@ namespace RalroNor
             int maxLine = environments.Length > 0 ? LauncherTestEnvironment.MaxLine : 0;
             // Environments are laid out in two columns, so this is the number of rows they need.
             // For example, 5 environments need 3 rows.
-            int environmentColumns = Mathf.CeilToInt(environments.Length / 2f);
+            int environmentRows = Mathf.CeilToInt(environments.Length / 2f);
 
             // At most five line options per row. For example, maxLine 7 gives 5 columns and 2
             // rows; maxLine 3 gives 3 columns and 1 row.
             int lineColumns = Mathf.Min(maxLine, 5);
             int lineRows = lineColumns > 0 ? Mathf.CeilToInt(maxLine / (float)lineColumns) : 0;
             // 先创建异步构建详情，再根据实际可见行数计算横幅内部布局与底层背景高度。
-            float panelHeight = 370 + (environmentColumns + lineRows) * 38;
+            float panelHeight = 370 + (environmentRows + lineRows) * 38;
             float selectionTop = panelHeight * 0.5f - 46;
-            float lineTop = selectionTop - environmentColumns * 38 - 24;
+            float lineTop = selectionTop - environmentRows * 38 - 24;
             float buildTitleY = lineTop - lineRows * 38 - 10;
             // The formal and directed buttons, placed at buildDetailsY, sit below the reserved
             // build-details area, and the done button sits 42 units below them.
@@ -1226,7 +1226,7 @@ namespace RalroNor
             panelCollider.size = new Vector3(640, panelHeight, 1);
 
             ConfigureChannelOption(
-                templateClient.gameObject,
+                formalChannelNode.gameObject,
                 "channel:0",
                 "正式",
                 new Vector3(-155, buildDetailsY, 0),
@@ -1235,7 +1235,7 @@ namespace RalroNor
                 SpecialChannelToggleGroup,
                 Global.CurrChannel == CurrChannel.RELEASE);
             ConfigureChannelOption(
-                templateDirect.gameObject,
+                directChannelNode.gameObject,
                 "channel:3",
                 "定向",
                 new Vector3(155, buildDetailsY, 0),
@@ -1290,8 +1290,8 @@ namespace RalroNor
                 clientResourceLineToggles[lineNumber] = clientResourceLineOption.GetComponent<UIToggle>();
             }
 
-            formalChannelToggle = templateClient.GetComponent<UIToggle>();
-            directChannelToggle = templateDirect.GetComponent<UIToggle>();
+            formalChannelToggle = formalChannelNode.GetComponent<UIToggle>();
+            directChannelToggle = directChannelNode.GetComponent<UIToggle>();
             BindChannelToggle(formalChannelToggle);
             BindChannelToggle(directChannelToggle);
             // Options instantiated above are appended after the original children, so starting at
@@ -1697,7 +1697,7 @@ namespace RalroNor
         int _lastReportedBucket = -1; // -1 表示尚未上报过
         readonly float _logInterval = 1f; // 可调节：日志频率上限（秒）
 
-        private static int s_UserTryFixedOperation = 0;
+        private static int s_UserRepairCount = 0;
         /// <summary>
         /// isStartGamed makes this run once per load. CancelInvoke drops any other pending delayed
         /// call. The flag is reset when the shared-root lookup is blocked, so a later attempt can
@@ -1788,7 +1788,7 @@ namespace RalroNor
                 StartCoroutine(EventTrack(json, 3));
                 // The first failure offers "修复". Once the user has repaired in this process (the
                 // counter is static), a repeated failure points straight to the feedback package.
-                if(s_UserTryFixedOperation == 0)
+                if(s_UserRepairCount == 0)
                     AlertPanel.Show("游戏进程未成功检测到启动，runApp：" + runAppPath +
                                     "\n可点击“修复”重新校验并修复游戏文件；如需反馈，请关闭提示后按 F11 或 Ctrl+F10 生成反馈包。\n" + processExitInfo, null, false);
                 else
@@ -1881,8 +1881,8 @@ namespace RalroNor
 
             // The light sprite's x is measured from the background's centre. For example, with a
             // width of 600 and percent 0.25, x = 150 - 300 = -150.
-            progressListPos.x = progressBgWidth * percent - progressBgWidthHalf;
-            progressBarLight.transform.localPosition = progressListPos;
+            progressLightPos.x = progressBgWidth * percent - progressBgWidthHalf;
+            progressBarLight.transform.localPosition = progressLightPos;
             // The light is hidden once progress reaches 100%.
             progressBarLight.SetActive(percent < 1);
             
@@ -1916,7 +1916,7 @@ namespace RalroNor
 
                     // Counted only after the cache file is deleted, and used by StartGame to
                     // choose its failure message.
-                    s_UserTryFixedOperation++;
+                    s_UserRepairCount++;
                     
                     StartEnterNew();
                 },
@@ -2090,11 +2090,11 @@ namespace RalroNor
             // "下载中（3.4MB/10MB）" both become "下载中", so changing numbers do not count as a new
             // stage. A bracket at index 0 is not cut (cut must be > 0), so such text is used
             // whole.
-            int lastParen = stageKey.IndexOf('（');
-            int lastParenEn   = stageKey.IndexOf('(');
+            int fullWidthParen = stageKey.IndexOf('（');
+            int halfWidthParen   = stageKey.IndexOf('(');
             int cut = -1;
-            if (lastParen >= 0 && lastParenEn >= 0) cut = Math.Min(lastParen, lastParenEn);
-            else cut = lastParen >= 0 ? lastParen : lastParenEn;
+            if (fullWidthParen >= 0 && halfWidthParen >= 0) cut = Math.Min(fullWidthParen, halfWidthParen);
+            else cut = fullWidthParen >= 0 ? fullWidthParen : halfWidthParen;
             if (cut > 0) stageKey = stageKey.Substring(0, cut);
             stageKey = stageKey.Trim().TrimEnd('：', ':').Trim();
 

@@ -74,10 +74,10 @@ namespace RalroNor
                 return MaxLine;
             }
 
-            int environmentLine = environment.maxClientLine;
+            int environmentMaxLine = environment.maxClientLine;
             // Zero or a negative value means "not set"; ValidateEnvironments already rejects
             // negatives and values above the global maximum.
-            return environmentLine > 0 ? environmentLine : MaxLine;
+            return environmentMaxLine > 0 ? environmentMaxLine : MaxLine;
         }
 
         public static bool IsValidLine(LauncherTestInterfaceEnvironment environment, int line)

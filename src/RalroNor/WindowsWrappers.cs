@@ -20,7 +20,7 @@ namespace RalroNor
         }
     }
 
-    public static class WindowsFolderPicker
+    public static class LauncherWindow
     {
         /// <summary>
         /// Minimises this program's window; false when that fails.

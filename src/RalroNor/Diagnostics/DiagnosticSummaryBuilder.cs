@@ -97,15 +97,15 @@ namespace RalroNor.Diagnostics
             bool catchfishMissing = resourceState != null && resourceState.items != null && resourceState.items.Any(i => string.Equals(i.relativePath, "Catchfish.run", StringComparison.OrdinalIgnoreCase) && !i.exists);
             bool catalogMissing = resourceState != null && resourceState.items != null && resourceState.items.Any(i => string.Equals(i.relativePath, "catalog.dat", StringComparison.OrdinalIgnoreCase) && !i.exists);
             // Only failures whose category is "network" count, compared without regard to case.
-            bool hasFailures = manifest.failures != null && manifest.failures.Any(f => string.Equals(f.category, "network", StringComparison.OrdinalIgnoreCase));
+            bool hasNetworkFailures = manifest.failures != null && manifest.failures.Any(f => string.Equals(f.category, "network", StringComparison.OrdinalIgnoreCase));
 
             if (installMissing)
                 sb.AppendLine("- 安装目录不可用，优先引导玩家重新选择安装目录或重新下载客户端。");
             if (catchfishMissing || catalogMissing)
                 sb.AppendLine("- 关键资源缺失，优先引导玩家点击“修复/重新校验并修复游戏文件”。");
-            if (hasFailures)
+            if (hasNetworkFailures)
                 sb.AppendLine("- 网络诊断命令失败或超时，建议技术支持检查本地网络、防火墙、代理或运营商链路。");
-            if (!installMissing && !catchfishMissing && !catalogMissing && !hasFailures)
+            if (!installMissing && !catchfishMissing && !catalogMissing && !hasNetworkFailures)
                 sb.AppendLine("- 基础资源状态未发现明显缺失，请技术支持优先查看 Player.log、崩溃文件、DxDiag 和 network 目录。");
             // This advice depends on the word "dump" appearing in a skip reason, with a
             // case-sensitive match.

@@ -48,9 +48,9 @@ namespace RalroNor.Login
             //把自己的摄像机加入 一个摄像机list列表中...渲染完成在一起渲染
             var uiCameraData = MainCamera.GetComponent<UniversalAdditionalCameraData>();
             // The lobby prefab must have a child named "UICamera" with a Camera, or this throws.
-            var mainUI = mainUIGo.transform.Find("UICamera").GetComponent<Camera>();
+            var uiCamera = mainUIGo.transform.Find("UICamera").GetComponent<Camera>();
             // The UI camera is stacked on the main URP camera so both render in one pass.
-            uiCameraData.cameraStack.Add(mainUI);
+            uiCameraData.cameraStack.Add(uiCamera);
         }
 
         public void OnLogicCommandLink()
@@ -92,9 +92,9 @@ namespace RalroNor.Login
                     var runExePath = Global.GetReourceRoot() + "/Catchfish.run";
                     Debug.Log("runApp " + runExePath);
                     int iProcessID;
-                    string s;
+                    string error;
                     // The process id and message outputs are not checked here.
-                    Global.RunExe(runExePath, out iProcessID, out s);
+                    Global.RunExe(runExePath, out iProcessID, out error);
                     MonoSingleton<PreDownloadManger>.GetInstance().StartDownload();
                     // In silent download mode the launcher window is hidden while downloads
                     // continue.
