@@ -15,8 +15,7 @@ public static class InstallDirValidator
 
     internal static bool HasFirstInstallSpace(long availableBytes)
     {
-        // 40 * 1024^3 = 42949672960 bytes, matching FirstInstallGiB * BytesPerGiB.
-        return availableBytes >= (42949672960); // 40GB
+        return availableBytes >= FirstInstallGiB * BytesPerGiB;
     }
 
     /// <summary>
@@ -116,7 +115,7 @@ public static class InstallDirValidator
         
         // TotalFreeSpace ignores per-user quotas. The limit is 10737418240 bytes, and exactly 10
         // GB free is rejected.
-        if (curDrive.TotalFreeSpace <= 10 * 1024 * 1024 * 1024L)
+        if (curDrive.TotalFreeSpace <= 10 * BytesPerGiB)
         {
             reason = "对应的硬盘的可用空间已不足10GB，请重新选择安装路径";
             return false;

@@ -5,8 +5,8 @@ using UnityEngine;
 
 namespace RalroNor {
 	public class BY_PanelManager {
-		private static int centerPanelDepth = 9000;
-		private static int popPanelDepth = 4000;
+		private static int centerPanelDepth = centerPanelDepthDefault;
+		private static int popPanelDepth = popPanelDepthDefault;
 		private static bool useSortingOrder = true;
 
 		private static Transform centerAnchor = null;

@@ -103,7 +103,7 @@ namespace RalroNor
             {
                 AlertPanel.Show("资源地址获取失败，请检查您的网络连接。点击“确定”后，游戏将自动关闭", (int type) =>
                 {
-                    if (type == 1)
+                    if (type == AlertPanel.YES)
                     {
                         Application.Quit();
                     }
@@ -121,7 +121,7 @@ namespace RalroNor
                 {
                     AlertPanel.Show("请求服务器版本控制信息失败，请检查您的网络连接。点击“确定”后，游戏将自动关闭", (int type) =>
                     {
-                        if (type == 1)
+                        if (type == AlertPanel.YES)
                         {
                             Application.Quit();
                         }
@@ -374,7 +374,7 @@ namespace RalroNor
 
             if (totalCount > 0)
             {
-                var spaceError = DiskSpaceHelper.GetWriteSpaceError(localRootPath, (decimal)totalBytes + 64m * 1024 * 1024, "核心资源更新");
+                var spaceError = DiskSpaceHelper.GetWriteSpaceError(localRootPath, (decimal)totalBytes + DiskSpaceHelper.MinimumWriteReserve, "核心资源更新");
                 if (spaceError != null)
                 {
                     isLoadError = true;
@@ -592,7 +592,7 @@ namespace RalroNor
                     {
                         AlertPanel.Show(errorMsg, (type) =>
                         {
-                            if (type == 1)
+                            if (type == AlertPanel.YES)
                             {
                                 Global.OpenCustomerServiceAgent();
                                 Application.Quit();
@@ -611,7 +611,7 @@ namespace RalroNor
                 Debug.LogError("32位dll重命名失败:" + ex.Message);
                 AlertPanel.Show(errorMsg, (type) =>
                 {
-                    if (type == 1)
+                    if (type == AlertPanel.YES)
                     {
                         Global.OpenCustomerServiceAgent();
                         Application.Quit();

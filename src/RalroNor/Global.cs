@@ -131,7 +131,7 @@ namespace RalroNor
         /// <summary>
         /// Channel 3 is the direct channel; it gets its own URLs, marker and install suffix.
         /// </summary>
-        public static bool IsDirect => CurrChannel == 3;
+        public static bool IsDirect => CurrChannel == RalroNor.CurrChannel.HorizonMainMarket;
 
         private static string pid;//渠道包
         public static string agentId
@@ -559,7 +559,7 @@ namespace RalroNor
             // the arguments.
             var arg = " -" +
                 cmdline + " NEWINSTALLER-LaunchToClient==" + JsonStr;
-            if (CurrChannel != 0)
+            if (CurrChannel != RalroNor.CurrChannel.RELEASE)
             Debug.Log("Arguments---->>>> " + arg);
             // When the direct start fails, a shell start is tried; if that also fails both errors
             // are reported together.
@@ -784,7 +784,7 @@ namespace RalroNor
 
             // Channel 0 paths are returned unchanged; on other channels a line suffix is stripped
             // from the folder name.
-            if (CurrChannel != 0)
+            if (CurrChannel != RalroNor.CurrChannel.RELEASE)
             {
                 DirectoryInfo dir = new DirectoryInfo(path);
                 if (LauncherTestEnvironment.TryStripInstallSuffix(dir.Name, out string normalDir))

@@ -378,7 +378,7 @@ namespace RalroNor
 
                     AlertPanel.Show("您确定要退出吗？", (int type) =>
                     {
-                        if (type == 1)
+                        if (type == AlertPanel.YES)
                         {
                             Application.Quit();
                         }
@@ -526,7 +526,7 @@ namespace RalroNor
 
                 AlertPanel.Show("您确定要退出吗？", (int type) =>
                 {
-                    if (type == 1)
+                    if (type == AlertPanel.YES)
                     {
                         Application.Quit();
                     }
@@ -1910,7 +1910,7 @@ namespace RalroNor
                 "将重新校验并修复游戏文件。Launcher 会删除本地校验缓存，并重新走现有资源校验下载流程。是否继续？",
                 (int type) =>
                 {
-                    if (type != 1) return;
+                    if (type != AlertPanel.YES) return;
 
                     FixedLauncher();
 
@@ -1972,7 +1972,7 @@ namespace RalroNor
                 "将收集日志、崩溃、设备及网络信息。\n仅生成本地 ZIP，不会自动上传。\n生成后请手动发给客服。是否继续？",
                 (int type) =>
                 {
-                    if (type != 1) return;
+                    if (type != AlertPanel.YES) return;
                     StartCoroutine(BuildFeedbackPackage());
                 },
                 true);
@@ -2228,7 +2228,7 @@ namespace RalroNor
                 if (!alertPanel.activeSelf) FolderPicker(true);
             };
             UIEventListener.Get(CreateTestDirectoryButton(testInstallDirectoryPanel.transform, "ClearTestResources", "清空本套测试资源",
-                    new Vector3(425, 0, 0), ChannelSelectionBackgroundDepth, 34, 111)).onClick = delegate
+                    new Vector3(425, 0, 0), 210, 34, 111)).onClick = delegate
             {
                 ShowTestResourceCleanup();
             };
@@ -2629,11 +2629,11 @@ namespace RalroNor
             // Four paths per page, with at least one page. For example, 0 paths give 1 page and 9
             // paths give 3. The page index is clamped, so the previous/next handlers can step past
             // either end safely.
-            int pageCount = Math.Max(1, (cleanupPlan.Paths.Count + 4 - 1) / 4);
+            int pageCount = Math.Max(1, (cleanupPlan.Paths.Count + CleanupPathsPerPage - 1) / CleanupPathsPerPage);
             cleanupPage = Mathf.Clamp(cleanupPage, 0, pageCount - 1);
             StringBuilder builder = new StringBuilder();
-            int end = Math.Min(cleanupPlan.Paths.Count, (cleanupPage + 1) * 4);
-            for (int index = cleanupPage * 4; index < end; index++)
+            int end = Math.Min(cleanupPlan.Paths.Count, (cleanupPage + 1) * CleanupPathsPerPage);
+            for (int index = cleanupPage * CleanupPathsPerPage; index < end; index++)
             {
                 string path = cleanupPlan.Paths[index];
                 // The pool root is matched by exact string; paths ending in "_tmp" are temp

@@ -9,7 +9,7 @@ namespace RalroNor
     /// </summary>
     public static class LauncherTestEnvironment
     {
-        public const int MinLine = 1;
+        public const int MinLine = LauncherTestReleaseLineSettings.MinLine;
 
         private const int ExtendedChannelStart = 8;
         /// <summary>

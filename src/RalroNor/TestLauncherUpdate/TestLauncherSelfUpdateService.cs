@@ -135,7 +135,7 @@ namespace RalroNor.TestLauncherUpdate
             string sizeText = MathUtil.ByteToString((ulong)manifest.size);
             AlertPanel.Show($"检测到测试 Launcher 有{sizeText}内容更新，下载完成后将会自动安装并重启程序!", (int type) =>
             {
-                waitType = type == 1 ? 1 : 2;
+                waitType = type == AlertPanel.YES ? 1 : 2;
             }, false);
 
             while (waitType == 0)
