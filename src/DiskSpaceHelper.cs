@@ -74,9 +74,7 @@ public class DiskSpaceHelper
             DriveInfo drive = new DriveInfo(rootPath);
 
             // 获取可用空间（字节）
-            long availableFreeSpace = drive.AvailableFreeSpace;
-            
-            return availableFreeSpace;
+            return drive.AvailableFreeSpace;
         }
         catch
         {

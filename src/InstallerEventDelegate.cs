@@ -3,8 +3,8 @@
 /// </summary>
 public class InstallerEventDelegate
 {
-	public delegate void LoadProgress(System.Single percent, System.String tips);
+	public delegate void LoadProgress(float percent, string tips);
 	public delegate void LoadCompeted();
-	public delegate void LoadError(System.String msg);
-	public delegate void AlertCallBack(System.Int32 type);
+	public delegate void LoadError(string msg);
+	public delegate void AlertCallBack(int type);
 }

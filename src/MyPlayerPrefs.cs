@@ -250,8 +250,7 @@ public class MyPlayerPrefs
                 // A new file gets a single line; nothing else needs to be read.
                 using (StreamWriter writer = new StreamWriter(filePath, false)) // false 表示覆盖模式
                 {
-                    string plain = Obfuscate($"{key}:{value}");
-                    writer.WriteLine(plain);
+                    writer.WriteLine(Obfuscate($"{key}:{value}"));
                 }
                 return;
             }
@@ -313,8 +312,7 @@ public class MyPlayerPrefs
             {
                 using (StreamWriter writer = new StreamWriter(filePath, false)) // false 表示覆盖模式
                 {
-                    string plain = Obfuscate($"{key}:{value}");
-                    writer.WriteLine(plain);
+                    writer.WriteLine(Obfuscate($"{key}:{value}"));
                 }
                 return;
             }

@@ -146,11 +146,9 @@ namespace RalroNor {
 				rootOldDepth = depath;
 			}
 
-			UIPanel panelTmp;
-			foreach (var temp in panels)
+			foreach (var childPanel in panels)
 			{
-				panelTmp = temp;
-				ChangeDepthAndSortOrder(panelTmp, depath++, childPanelCount, rootOldDepth);
+				ChangeDepthAndSortOrder(childPanel, depath++, childPanelCount, rootOldDepth);
 			}
 		}
 

@@ -355,8 +355,7 @@ namespace RalroNor
                         }
                         else
                         {
-                            var fileName2 = fileName.Replace(" ", "%20");
-                            remotePath = remoteRootPath + fileName2;
+                            remotePath = remoteRootPath + fileName.Replace(" ", "%20");
                             remotePath = remotePath + "_" + md5;
                         }
                         willLoadFiles.Add(new WillLoadRemoteFileInfo(localPath, remotePath, md5, size));
@@ -574,9 +573,8 @@ namespace RalroNor
         {
             var LocalPath = Global.GetReourceRoot();
             var suffix = "_x86.";
-            var currState64Bit = Global.Is64Bit;
 
-            if (currState64Bit) //64位，无需rename
+            if (Global.Is64Bit) //64位，无需rename
                 return;
 
             var errorMsg = "必要文件缺失，请重新下载游戏或联系客服";

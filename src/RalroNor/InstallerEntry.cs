@@ -490,8 +490,7 @@ namespace RalroNor
             //2. -------------【启动页界面数据绑定】--------------
             //2.1先初始化
             s_UserRepairCount = 0;
-            var time = DateTime.Now;
-            string formatted = time.ToString("yyyy-MM-dd HH:mm:ss.fff");
+            string formatted = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
             Debug.Log($"[LaunchInfo] Model={SystemInfo.deviceModel}, Name={SystemInfo.deviceName}, OS={SystemInfo.operatingSystem}, Pid={Global.agentId}, Version={Global.LaunchVersion}, Time={formatted}");
             long timeStamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var json = JsonUtility.ToJson(new ReportTrackJson
@@ -533,8 +532,8 @@ namespace RalroNor
                 }, true);
             };
 
-            m_MinimizeBtn.SetActive(true); ;
-            m_CloseBtn.SetActive(true); ;
+            m_MinimizeBtn.SetActive(true);
+            m_CloseBtn.SetActive(true);
 
             DecideStartupFlow();
 
@@ -1403,10 +1402,8 @@ namespace RalroNor
                 return;
             }
 
-            // The copy gives each delegate its own reference to its toggle.
-            UIToggle currentToggle = toggle;
-            listObjBtnSelect.Add(currentToggle);
-            EventDelegate.Add(currentToggle.onChange, delegate { OnValueChange(currentToggle); });
+            listObjBtnSelect.Add(toggle);
+            EventDelegate.Add(toggle.onChange, delegate { OnValueChange(toggle); });
         }
 
         private static string GetCurrentChannelDisplayName()
@@ -1763,8 +1760,7 @@ namespace RalroNor
                 // checked in DecideStartupFlow.
                 BootFailTracker.MarkBootSucceeded();
 
-                var time = DateTime.Now;
-                string formatted = time.ToString("yyyy-MM-dd HH:mm:ss.fff");
+                string formatted = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
                 Debug.Log($"[LaunchInfo] 游戏本体启动成功Time={formatted}");
                 long timeStamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                 var json = JsonUtility.ToJson(new ReportTrackJson
@@ -2116,8 +2112,7 @@ namespace RalroNor
             if (bucket > _lastReportedBucket)
             {
                 _lastReportedBucket = bucket;
-                var time = DateTime.Now;
-                var formatted = time.ToString("yyyy-MM-dd HH:mm:ss.fff");
+                var formatted = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
                 // m_percent.text has already been set by LoadUpdateProgress for this same update,
                 // so the log and the report carry the text shown on screen.
                 Debug.Log($"[LaunchInfo] {m_percent.text}  Time={formatted}");

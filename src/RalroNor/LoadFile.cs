@@ -46,7 +46,7 @@ namespace RalroNor
 
             lastDownloadBytes = 0;
             downloadProgress = 0;
-            downloadedBytes = 0l;
+            downloadedBytes = 0L;
             downloadSpeed = "0MB";
             planDownloadTime = "";
             // A nonzero fileTotalSize skips the HEAD request and becomes the exact byte count the
@@ -152,7 +152,6 @@ namespace RalroNor
                     Diagnostics.LauncherCrashSight.FinalFailure("UpdateDownload", $"{Path.GetFileName(saveFilePath)} attempt={attempt}: {failure}");
                     loadErrorCallback?.Invoke("下载安装包或保存失败！请检查网络和安装目录权限");
                 }
-                failure = null;
             }
         }
 
