@@ -412,7 +412,7 @@ namespace RalroNor
             return interfaceURL;
         }
 
-        // LauncherSelfUpdate 的远端 API 必须跟随大厅环境选择，不能复用任务级 FixedInterface 静态值。
+        // LauncherSelfUpdate 的远端 API 跟随大厅环境选择。
         public static string GetLauncherSelfUpdateInterfaceURL()
         {
             return GetInterfaceURL();

@@ -487,8 +487,7 @@ namespace RalroNor
                 FormalEnvPanel[i].SetActive(true);
             }
 
-            //2. -------------【启动页界面数据绑定】--------------
-            //2.1先初始化
+            // -------------【启动页界面数据绑定】--------------
             s_UserRepairCount = 0;
             string formatted = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff");
             Debug.Log($"[LaunchInfo] Model={SystemInfo.deviceModel}, Name={SystemInfo.deviceName}, OS={SystemInfo.operatingSystem}, Pid={Global.agentId}, Version={Global.LaunchVersion}, Time={formatted}");
@@ -504,7 +503,7 @@ namespace RalroNor
             });
             StartCoroutine(EventTrack(json, 0));
             
-            //2.2最小化界面
+            //最小化界面
             UIEventListener.Get(m_MinimizeBtn).onClick = (GameObject go) =>
             {
                 Debug.Log("user minimize");
@@ -514,7 +513,7 @@ namespace RalroNor
                 }
             };
 
-            //2.3关闭界面
+            //关闭界面
             UIEventListener.Get(m_CloseBtn).onClick = (GameObject go) =>
             {
                 Debug.Log("user close");
@@ -537,31 +536,31 @@ namespace RalroNor
 
             DecideStartupFlow();
 
-            //2.4 正常安装按钮点击
+            //正常安装按钮点击
             UIEventListener.Get(m_InstallBtn).onClick = (GameObject go) =>
             {
                 StartEnterNew();
             };
 
-            //2.6 自定义安装按钮点击
+            //自定义安装按钮点击
             UIEventListener.Get(m_CustomInstallBtn).onClick = (GameObject go) =>
             {
                 ShowHidePage(PageState.CustomInstall);
             };
 
-            //2.5浏览界面
+            //浏览界面
             UIEventListener.Get(m_BrowseBtn).onClick = (GameObject go) =>
             {
                 FolderPicker();
             };
 
-            //2.7返回安装页面按钮点击
+            //返回安装页面按钮点击
             UIEventListener.Get(m_ReturnToInstallPageBtn).onClick = (GameObject go) =>
             {
                 ShowHidePage(PageState.Install);
             };
 
-            //2.8立即安装按钮点击
+            //立即安装按钮点击
             UIEventListener.Get(m_InstallNowBtn).onClick = (GameObject go) =>
             {
                 StartEnterNew();
@@ -1944,7 +1943,7 @@ namespace RalroNor
                 "check_version_md5=" + verifyVersionCacheFile + ", exists=" + File.Exists(verifyVersionCacheFile));
         }
         
-        //2.5: 加个隐藏操作：快捷键（Ctrl+F10 或 F11）：生成问题反馈安装包。
+        //隐藏快捷键（Ctrl+F10 或 F11）：生成问题反馈包。
         static bool IsFeedbackShortcutPressed()
         {
             bool f10 = Input.GetKeyDown(KeyCode.F10);
